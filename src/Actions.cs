@@ -169,7 +169,7 @@ namespace WKMapLoader
                     case "givetrinket":
                         if (!ItemTools.EnsureTrinket(a[0]))
                             break;
-                        MapSession.ShowTitle("+" + (ItemTools.FindTrinket(a[0], give: true)?.title ?? a[0]));
+                        MapSession.ShowTitle("+" + (ItemTools.FindTrinket(a[0], quiet: true)?.title ?? a[0]));
                         break;
 
                     case "giveeffect":

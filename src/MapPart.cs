@@ -63,5 +63,6 @@ internal class MapData
     /// Material names are matched without case.
     /// </summary>
     public Dictionary<string, Color> MatColors = new(System.StringComparer.OrdinalIgnoreCase);
+    public List<string> MatNames = new();
     public bool Legacy;
 }

@@ -218,7 +218,7 @@ namespace WKMapLoader
                 .Select(g => g.OrderBy(f => Array.IndexOf(MapExts, Path.GetExtension(f).ToLowerInvariant())).First());
         }
 
-        private string FindMapPath(string name)
+        internal string FindMapPath(string name)
         {
             bool hasExt = MapExts.Contains(Path.GetExtension(name).ToLowerInvariant());
             return AllMapFiles().FirstOrDefault(f =>
