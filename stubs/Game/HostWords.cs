@@ -25,6 +25,17 @@ public partial class Host
                 Console.WriteLine($"[Host] player at {player.transform.position}, level '{(level != null ? level.levelName : "none")}'");
                 return true;
         }
-        return false;
+        bool done = false;
+        PlayWord(word, a, ref done);
+        MenuWord(word, a, ref done);
+        MachineWord(word, a, ref done);
+        DevWord(word, a, ref done);
+        return done;
     }
+
+    // The host words of each part of the game, in files of their own.
+    partial void PlayWord(string word, string[] a, ref bool done);
+    partial void MenuWord(string word, string[] a, ref bool done);
+    partial void MachineWord(string word, string[] a, ref bool done);
+    partial void DevWord(string word, string[] a, ref bool done);
 }
