@@ -13,7 +13,9 @@ public class GameRun
 
     public GameRun() { Directory.CreateDirectory(Maps); }
 
-    public string Map(string name, params Node[] nodes) => Gltf.Write(Path.Combine(Maps, name + ".gltf"), nodes);
+    /// <summary>A map in the maps folder; 'name.glb' makes a .glb, a plain name a .gltf.</summary>
+    public string Map(string name, params Node[] nodes)
+        => Gltf.Write(Path.Combine(Maps, Path.HasExtension(name) ? name : name + ".gltf"), nodes);
 
     /// <summary>Everything the program printed while the lines were typed.</summary>
     public string Type(params string[] lines)
