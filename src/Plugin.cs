@@ -73,6 +73,8 @@ namespace WKMapLoader
             {
                 harmony.PatchAll(typeof(CustomModeGenerationPatch));
                 harmony.PatchAll(typeof(TabGroupStartPatch));
+                harmony.PatchAll(typeof(GamemodeTextPatch));
+                harmony.PatchAll(typeof(MapLevelLookupPatch));
             }
             catch (Exception e) { Log.LogWarning("Custom menu patches failed (no CUSTOM tab): " + e.Message); }
             Log.LogInfo("WK Map Loader loaded. Maps folder: " + mapsDir);

@@ -87,6 +87,18 @@ public class UI_TabGroup : MonoBehaviour
 public class UI_Gamemode_Button : MonoBehaviour
 {
     public M_Gamemode gamemode;
+
+    // Selecting the card starts a run of its mode: the mode becomes the game's, and the world is
+    // generated from the mode's level list with the player at its start.
+    public void StartGamemode()
+    {
+        CL_GameManager.gamemode = gamemode;
+        WorldLoader.instance.RestartGenerationFromLevelList(new WorldLoader.GenerationParameters
+        {
+            preloadLevels = gamemode.GetGenerationList(),
+            setPlayerPositionToStartLevel = true,
+        });
+    }
 }
 
 public class UI_GamemodeText : MonoBehaviour
