@@ -77,6 +77,15 @@ namespace WKMapLoader
                 harmony.PatchAll(typeof(MapLevelLookupPatch));
             }
             catch (Exception e) { Log.LogWarning("Custom menu patches failed (no CUSTOM tab): " + e.Message); }
+            try
+            {
+                harmony.PatchAll(typeof(Stock.PerkCardsPatch));
+                harmony.PatchAll(typeof(Stock.PerkPickPatch));
+                harmony.PatchAll(typeof(Stock.NoneBuyPatch));
+                harmony.PatchAll(typeof(Stock.NoneFreePatch));
+                harmony.PatchAll(typeof(Stock.VendingPatch));
+            }
+            catch (Exception e) { Log.LogWarning("Stock patches failed (machines keep the game's stock): " + e.Message); }
             Log.LogInfo("WK Map Loader loaded. Maps folder: " + mapsDir);
         }
 
@@ -583,6 +592,14 @@ namespace WKMapLoader
                         s.text = Tags.Text(Tags.Rest(sign));
                         s.size = part.LocalBounds().size;
                     }
+                }
+
+                if (Has(part, "itemstock") || Has(part, "perkstock") || Has(part, "cardreader"))
+                {
+                    var st = go.AddComponent<MapStock>();
+                    st.items = Stock.Names(part.Tags, "itemstock");
+                    st.perks = Stock.Names(part.Tags, "perkstock");
+                    st.cardReader = !part.Tags.Any(t => Tags.Word(t) == "cardreader" && Tags.Rest(t).Equals("off", StringComparison.OrdinalIgnoreCase));
                 }
 
                 // Tags registered through MapApi run their handlers on the built object.

@@ -45,13 +45,14 @@ public class ENV_VendingMachine : MonoBehaviour
         }
     }
 
-    // The button's item goes into the inventory, once.
+    // The button is sold once: it goes out, and its item, if it has one, goes into the inventory.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Buy(int i, bool free, bool silent)
     {
         VendingButton button = buttons[i];
-        if (!button.available || button.purchase?.itemObject == null || Inventory.instance == null) return;
+        if (!button.available) return;
         button.available = false;
+        if (button.purchase?.itemObject == null || Inventory.instance == null) return;
         Inventory.instance.AddItemToInventoryScreen(Vector3.forward, button.purchase.itemObject.itemData.GetClone(), true, false, true);
     }
 
@@ -103,7 +104,7 @@ public class OS_Manager : MonoBehaviour
     public OS_Computer_Interface worldInterface;
 }
 
-// A screen of perk cards, drawn at random from the game's perks.
+// A screen of minCards to maxCards perk cards, drawn at random from the game's perks.
 public class App_PerkPage : MonoBehaviour
 {
     public int minCards = 1, maxCards = 3;
@@ -118,7 +119,8 @@ public class App_PerkPage : MonoBehaviour
     public void GenerateCards(bool refresh)
     {
         cards.Clear();
-        for (int n = 0; n < maxCards; n++)
+        int count = UnityEngine.Random.Range(minCards, maxCards + 1);
+        for (int n = 0; n < count; n++)
         {
             Perk perk = GetRandomPerk();
             if (perk != null) cards.Add(perk);

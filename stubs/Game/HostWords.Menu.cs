@@ -17,12 +17,12 @@ public partial class Host
                 var group = World.OpenPlayMenu(a.Length > 0 && a[0].Equals("custom", StringComparison.OrdinalIgnoreCase));
                 EngineLoop.Frame(); // its Start runs
                 Console.WriteLine("[Host] Play menu tabs: " + string.Join(", ", group.tabs.Select(t =>
-                    $"{Label(t)} (x {((RectTransform)t.button.transform).anchoredPosition.x:0}{(t.button.gameObject.activeSelf ? "" : ", hidden")})")));
+                    $"{TabLabel(t)} (x {((RectTransform)t.button.transform).anchoredPosition.x:0}{(t.button.gameObject.activeSelf ? "" : ", hidden")})")));
                 done = true;
                 break;
             case "tab":
                 var tab = World.PlayMenu?.GetComponent<UI_TabGroup>().tabs.FirstOrDefault(t =>
-                    string.Equals(t.name, a[0], StringComparison.OrdinalIgnoreCase) || string.Equals(Label(t), a[0], StringComparison.OrdinalIgnoreCase));
+                    string.Equals(t.name, a[0], StringComparison.OrdinalIgnoreCase) || string.Equals(TabLabel(t), a[0], StringComparison.OrdinalIgnoreCase));
                 if (tab == null) { Console.WriteLine("[Host] no tab " + a[0]); done = true; break; }
                 tab.button.onClick.Invoke();
                 var cards = tab.tabObject.GetComponentsInChildren<UI_Gamemode_Button>();
@@ -32,7 +32,7 @@ public partial class Host
                 {
                     var m = c.gamemode;
                     Console.WriteLine($"[Host] {c.name}: capsule '{m.capsuleName}', intro '{m.introText}', about '{m.modeDescription.Replace("\n", "\\n")}'"
-                        + $", art {Size(m.capsuleArt)}, backdrop {Size(m.screenArt)}");
+                        + $", art {PictureSize(m.capsuleArt)}, backdrop {PictureSize(m.screenArt)}");
                 }
                 done = true;
                 break;
@@ -64,7 +64,7 @@ public partial class Host
         }
     }
 
-    static string Label(UI_TabGroup.Tab t) => t.buttonText != null ? t.buttonText.text : t.name;
+    static string TabLabel(UI_TabGroup.Tab t) => t.buttonText != null ? t.buttonText.text : t.name;
 
-    static string Size(Sprite s) => s == null ? "none" : $"{s.texture.width}x{s.texture.height}";
+    static string PictureSize(Sprite s) => s == null ? "none" : $"{s.texture.width}x{s.texture.height}";
 }

@@ -16,9 +16,9 @@ public static partial class World
 
     static partial void AddMenu(WKAssetDatabase database)
     {
-        campaign = Mode("GM_Campaign", "Campaign");
-        eventMode = Mode("GM_Event_Climb", "Climb Event");
-        testMode = Mode("GM_Test", "Test Level");
+        campaign = MenuMode("GM_Campaign", "Campaign");
+        eventMode = MenuMode("GM_Event_Climb", "Climb Event");
+        testMode = MenuMode("GM_Test", "Test Level");
         database.gamemodeAssets.AddRange(new[] { campaign, eventMode, testMode });
         // The opening run is a campaign run.
         CL_GameManager.gamemode = campaign;
@@ -27,7 +27,7 @@ public static partial class World
         modeText.AddComponent<UI_GamemodeText>();
     }
 
-    static M_Gamemode Mode(string asset, string name)
+    static M_Gamemode MenuMode(string asset, string name)
     {
         var mode = ScriptableObject.CreateInstance<M_Gamemode>();
         mode.name = asset;
@@ -54,26 +54,26 @@ public static partial class World
         if (PlayMenu != null) Object.Destroy(PlayMenu);
         PlayMenu = new GameObject("Play Menu", typeof(RectTransform));
         var group = PlayMenu.AddComponent<UI_TabGroup>();
-        var bar = Rect("Tabs", PlayMenu.transform, 600, 40);
-        var pages = Rect("Pages", PlayMenu.transform, 1200, 600);
-        group.tabs.Add(Tab("CAMPAIGN", campaign, bar, pages, false));
-        group.tabs.Add(Tab("EVENTS", eventMode, bar, pages, false));
-        if (withCustom) group.tabs.Add(Tab("Custom", testMode, bar, pages, true));
+        var bar = MenuRect("Tabs", PlayMenu.transform, 600, 40);
+        var pages = MenuRect("Pages", PlayMenu.transform, 1200, 600);
+        group.tabs.Add(MenuTab("CAMPAIGN", campaign, bar, pages, false));
+        group.tabs.Add(MenuTab("EVENTS", eventMode, bar, pages, false));
+        if (withCustom) group.tabs.Add(MenuTab("Custom", testMode, bar, pages, true));
         return group;
     }
 
     // A tab button on the bar, 200 apart, and its page with a heading and a rail of one card.
-    static UI_TabGroup.Tab Tab(string name, M_Gamemode mode, Transform bar, Transform pages, bool onlyDev)
+    static UI_TabGroup.Tab MenuTab(string name, M_Gamemode mode, Transform bar, Transform pages, bool onlyDev)
     {
-        var button = Rect(name + " Tab", bar, 180, 40);
+        var button = MenuRect(name + " Tab", bar, 180, 40);
         button.anchoredPosition = new Vector2(200 * (bar.childCount - 1), 0);
-        var label = Rect("Label", button, 180, 40).gameObject.AddComponent<TextMeshProUGUI>();
+        var label = MenuRect("Label", button, 180, 40).gameObject.AddComponent<TextMeshProUGUI>();
         label.text = name;
-        var page = Rect(name + " Page", pages, 1200, 600);
-        Rect("Heading", page, 400, 60).gameObject.AddComponent<TextMeshProUGUI>().text = name;
-        var rail = Rect("Content", page, 1200, 400);
+        var page = MenuRect(name + " Page", pages, 1200, 600);
+        MenuRect("Heading", page, 400, 60).gameObject.AddComponent<TextMeshProUGUI>().text = name;
+        var rail = MenuRect("Content", page, 1200, 400);
         rail.gameObject.AddComponent<HorizontalLayoutGroup>();
-        var card = Rect("Card " + mode.gamemodeName, rail, 300, 400);
+        var card = MenuRect("Card " + mode.gamemodeName, rail, 300, 400);
         card.gameObject.AddComponent<UI_Gamemode_Button>().gamemode = mode;
         return new UI_TabGroup.Tab
         {
@@ -82,7 +82,7 @@ public static partial class World
         };
     }
 
-    static RectTransform Rect(string name, Transform parent, float width, float height)
+    static RectTransform MenuRect(string name, Transform parent, float width, float height)
     {
         var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
         rt.SetParent(parent, false);
