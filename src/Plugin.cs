@@ -144,7 +144,7 @@ namespace WKMapLoader
                     FogPatch.MapFogScale = Mathf.Max(0f, s);
                     MapSession.MapFog = null; // the console overrides the map's own setting
                 }
-                Say($"Map fog = {FogPatch.MapFogScale:0.##}x the game's fog (custom maps only).");
+                Say($"Map fog = {MapSession.MapFog ?? FogPatch.MapFogScale:0.##}x the game's fog (custom maps only).");
             }, true);
             CommandConsole.AddCommand("mapambient", args =>
             {
@@ -186,13 +186,8 @@ namespace WKMapLoader
             }, true);
             CommandConsole.AddCommand("boomcourse", args =>
             {
-                if (args.Length > 0 && args[0] == "test")
-                {
-                    BoomCourse.TestMode = true;
-                    LoadMap(BoomCourse.Generate(mapsDir, 0f));
-                    return;
-                }
-                BoomLog.Report();
+                BoomCourse.TestMode = args.Length > 0 && args[0] == "test";
+                LoadMap(BoomCourse.Generate(mapsDir, 0f));
             }, true);
             CommandConsole.AddCommand("boomreport", _ => BoomLog.Report(), true);
             CommandConsole.AddCommand("boomclear", _ => BoomLog.Clear(), true);

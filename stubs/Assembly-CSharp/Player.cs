@@ -24,6 +24,8 @@ public class ENT_Player : GameEntity
 
     // Movement in the game's units: velocities are metres / 175 per second.
     private const float UnitsToMetres = 175f;
+    // Running at speed 1, in the game's units (4.4 m/s).
+    private const float RunUnits = 0.025f;
     public float gravity = -0.06f, dragCoefficient = 0.1f, jumpHeight = 0.48f, airControl = 0.5f;
     private float gravityMult = 1f;
     public float speed = 1f, sprintSpeed = 1.6f, crouchSpeed = 0.5f, swimSpeed = 0.8f;
@@ -38,14 +40,25 @@ public class ENT_Player : GameEntity
     private bool godmode;
     private bool grounded;
     private Vector3 velocity;
+    // What the keys hold: the way to run in the player's own space, and sprint.
+    public Vector3 moveInput;
+    public bool sprintInput;
 
-    private void Awake() => playerObject = this;
+    // The body, two metres tall, standing on the feet; every move goes through it.
+    private void Awake()
+    {
+        playerObject = this;
+        cCon = gameObject.AddComponent<CharacterController>();
+        cCon.center = new Vector3(0f, 1f, 0f);
+    }
 
-    // Falls under gravity with drag, and stands on the colliders of jumpMask below the feet.
+    // Runs on the ground as the keys hold, falls under gravity with drag, and stands on the
+    // colliders of jumpMask below the feet; in noclip it flies the way the keys hold.
     private void Update()
     {
-        if (noclip) { velocity = Vector3.zero; return; }
         float dt = Time.deltaTime;
+        Vector3 run = transform.rotation * moveInput * ((sprintInput ? sprintSpeed : speed) * RunUnits);
+        if (noclip) { velocity = Vector3.zero; grounded = false; cCon.Move(run * dt * UnitsToMetres); return; }
         velocity.y += gravity * gravityMult * dt;
         float sp = velocity.magnitude;
         if (sp > 0f) velocity -= velocity / sp * Mathf.Min(dragCoefficient * sp * sp * dt, sp / 2f);
@@ -59,13 +72,21 @@ public class ENT_Player : GameEntity
                 if (!hit.collider.transform.IsChildOf(transform) && (best.collider == null || hit.distance < best.distance)) best = hit;
             if (best.collider != null)
             {
-                transform.position = new Vector3(transform.position.x + step.x, best.point.y, transform.position.z + step.z);
-                velocity = Vector3.zero;
+                cCon.Move(new Vector3(step.x, best.point.y - transform.position.y, step.z));
+                velocity = run;
                 grounded = true;
                 return;
             }
         }
-        transform.position += step;
+        cCon.Move(step);
+    }
+
+    // Leaves the ground upwards, keeping the running speed.
+    public void Jump()
+    {
+        if (!grounded) return;
+        velocity.y = jumpHeight * -gravity;
+        grounded = false;
     }
 
     public override void Teleport(Vector3 position, Quaternion rotation, bool keepMomentum = false)
