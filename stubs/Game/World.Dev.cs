@@ -25,15 +25,22 @@ public static partial class World
         floor.SetFloat("_Shimmer", 1f);
         floor.SetTexture("_NoiseTex", Texture2D.grayTexture);
 
-        if (database.itemPrefabs.Exists(p => p.name == "Item_Rebar")) return;
-        var rebar = new GameObject("Item_Rebar");
-        rebar.SetActive(false);
+        // The rebar, made here unless the items are there already, is thrown from the hand.
+        var rebar = database.itemPrefabs.Find(p => p.name == "Item_Rebar");
+        if (rebar == null)
+        {
+            rebar = new GameObject("Item_Rebar");
+            rebar.SetActive(false);
+            rebar.AddComponent<Item_Object>().itemData.prefabName = "Item_Rebar";
+            database.itemPrefabs.Add(rebar);
+        }
+        var item = rebar.GetComponent<Item_Object>().itemData;
+        if (item.handItemAsset is HandItem_Shoot) return;
         var shoot = ScriptableObject.CreateInstance<HandItem_Shoot>();
         shoot.shootSpeed = 40f;
         shoot.recoil = 0.3f;
         shoot.maxRecoilMagnitude = 0.06f;
-        rebar.AddComponent<Item_Object>().itemData = new Item { prefabName = "Item_Rebar", handItemAsset = shoot };
-        database.itemPrefabs.Add(rebar);
+        item.handItemAsset = shoot;
     }
 
     // A material with a main texture of one colour and darker odd rows.
