@@ -92,7 +92,7 @@ public class StartTests
         Assert.Contains("Map 'old' (.obj): 5 objects - 2 solid, 1 handholds, 0 other, 1 with ledges, 1 lights, 1 triggers", output);
         Assert.DoesNotContain("Unknown tags", output);
         // The checkpoint is the start: it ran its 'giveitem rebar 3' on entering the map.
-        Assert.Contains("'rebar'", output);
+        Assert.Contains("[Header] +3 rebars", output);
     }
 
     [Fact]
