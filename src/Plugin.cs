@@ -572,6 +572,9 @@ namespace WKMapLoader
                         .Select(t => Tags.Text(Tags.Rest(t))));
                 }
 
+                var titleTag = Find(part, "title");
+                if (titleTag != null) go.AddComponent<MapTitle>().text = Tags.Text(Tags.Rest(titleTag));
+
                 if (isMesh)
                 {
                     var sign = Find(part, "sign");

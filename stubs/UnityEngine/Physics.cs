@@ -1,5 +1,6 @@
 // Stand-in for the engine's physics and geometry: layers and layer masks, rays and planes, colliders
-// (their world bounds), the character controller, and ray casts against the colliders' world boxes.
+// (their world bounds), the character controller, and ray casts against the colliders' world boxes
+// (and a concave mesh collider's triangles).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -149,8 +150,9 @@ namespace UnityEngine
             => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         // The enabled colliders of active objects on the mask's layers whose world box the ray
-        // enters within maxDistance, nearest first. A ray starting inside a box does not hit it;
-        // triggers count unless QueryTriggerInteraction.Ignore.
+        // enters within maxDistance (a concave mesh collider's, where it meets a triangle), nearest
+        // first. A ray starting inside a box does not hit it; triggers count unless
+        // QueryTriggerInteraction.Ignore.
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -161,10 +163,35 @@ namespace UnityEngine
             {
                 if (!c.enabled || !c.gameObject.activeInHierarchy || (layerMask & (1 << c.gameObject.layer)) == 0
                     || c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
-                if (Slab(c.bounds, origin, dir, out float near, out _, out var normal) && near >= 0f && near <= maxDistance)
+                if (Slab(c.bounds, origin, dir, out float near, out _, out var normal) && near >= 0f
+                    && (!(c is MeshCollider m) || m.sharedMesh == null || m.convex || Triangles(m, origin, dir, ref near, ref normal))
+                    && near <= maxDistance)
                     hits.Add(new RaycastHit { point = origin + dir * near, normal = normal, distance = near, collider = c });
             }
             return hits.OrderBy(h => h.distance).ToArray();
+        }
+
+        // A concave mesh collider is hit where the ray first meets one of its triangles (either side).
+        static bool Triangles(MeshCollider c, Vector3 o, Vector3 d, ref float near, ref Vector3 normal)
+        {
+            var m = c.transform.localToWorldMatrix;
+            var v = c.sharedMesh.vertices.Select(m.MultiplyPoint3x4).ToArray();
+            var tris = c.sharedMesh.triangles;
+            bool hit = false;
+            for (int i = 0; i + 2 < tris.Length; i += 3)
+            {
+                Vector3 a = v[tris[i]], e1 = v[tris[i + 1]] - a, e2 = v[tris[i + 2]] - a, p = Vector3.Cross(d, e2);
+                float det = Vector3.Dot(e1, p);
+                if (Mathf.Abs(det) < 1e-9f) continue;
+                Vector3 s = o - a, q = Vector3.Cross(s, e1);
+                float u = Vector3.Dot(s, p) / det, w = Vector3.Dot(d, q) / det, t = Vector3.Dot(e2, q) / det;
+                if (u < 0f || w < 0f || u + w > 1f || t < 0f || hit && t >= near) continue;
+                near = t;
+                normal = Vector3.Cross(e1, e2).normalized;
+                if (Vector3.Dot(normal, d) > 0f) normal = -normal;
+                hit = true;
+            }
+            return hit;
         }
 
         // Where a ray enters and leaves a box, and the normal of the face it enters by.
