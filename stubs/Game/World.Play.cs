@@ -14,7 +14,7 @@ public static partial class World
         // Prefabs wait under an inactive holder; each is active itself, so a copy of one is live.
         var prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
-        var metal = new Material(Shader.Find("Dark Machine/SHDR_Prop")) { name = "Metal" };
+        var metal = new Material(Shader.Find("Standard")) { name = "Metal" };
 
         // A box with a renderer and a collider, centred on its object.
         GameObject Body(Transform parent, string name, Vector3 size)

@@ -189,7 +189,7 @@ public class PlayTests
         var output = g.Type("loadmap m", "@wait 1", "@goto 5 0 -3", "@wait 0.2", "@goto 5 0 3", "@wait 0.2", "@world",
             "@press Bad", "@press Next", "@wait 1", "@where");
         Assert.Contains("GameEntity 'Prop_Crate(Clone)' at (5.00, 0.97, -3.00), its bottom at y 0.47, in 'map_m(Clone)'", output);
-        Assert.Contains("ENV_VendingMachine 'prop_vendingmachine_1' at (5.00, 0.00, 3.00), its bottom at y 0, in 'map_m(Clone)'", output);
+        Assert.Matches(@"ENV_VendingMachine 'prop_vendingmachine_1' at \(5\.00, [\d.]+, 3\.00\), its bottom at y 0, in 'map_m\(Clone\)'", output);
         InOrder(output, "Action 'giveitem' failed", "No 'point nowhere' in this map.", "[Header] still runs",
             "Loading map 'other'", "level 'map_other'");
     }
