@@ -1,7 +1,6 @@
 // Stand-in for what the game holds for playing a map: item prefabs (rebar, explosive rebar, a flare
 // gun that shoots a projectile, a note, pitons, food), a crate entity, perks and binding perks, a
 // trinket, the HUD text whose font world texts borrow, and a level holding a vending machine prop.
-using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 
