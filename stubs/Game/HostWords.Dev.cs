@@ -46,14 +46,6 @@ public partial class Host
                 Console.WriteLine($"[Host] explosion at {blast.transform.position}");
                 done = true;
                 break;
-            case "newrun":
-                // The game's first level again, so the player leaves the custom map; once only,
-                // when another part's words have not started it already.
-                if (done) break;
-                Console.WriteLine("[Host] a normal run starts");
-                World.StartRun();
-                done = true;
-                break;
             case "fxdata":
                 // The game's own values: fogmult, lightoffset, worldbright (numbers), fog and fullbright (on/off).
                 bool on = a[1] == "on";

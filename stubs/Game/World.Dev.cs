@@ -1,6 +1,5 @@
 // Stand-in for what the opening scene holds for the developer tools: the level's fog and light, the
-// game's loaded materials with their textures, more properties on the floor's material, and the
-// rebar, whose throw pushes the player back.
+// game's loaded materials with their textures, and more properties on the floor's material.
 using UnityEngine;
 
 namespace Game;
@@ -24,23 +23,6 @@ public static partial class World
         floor.SetFloat("_Smoothness", 0.2f);
         floor.SetFloat("_Shimmer", 1f);
         floor.SetTexture("_NoiseTex", Texture2D.grayTexture);
-
-        // The rebar, made here unless the items are there already, is thrown from the hand.
-        var rebar = database.itemPrefabs.Find(p => p.name == "Item_Rebar");
-        if (rebar == null)
-        {
-            rebar = new GameObject("Item_Rebar");
-            rebar.SetActive(false);
-            rebar.AddComponent<Item_Object>().itemData.prefabName = "Item_Rebar";
-            database.itemPrefabs.Add(rebar);
-        }
-        var item = rebar.GetComponent<Item_Object>().itemData;
-        if (item.handItemAsset is HandItem_Shoot) return;
-        var shoot = ScriptableObject.CreateInstance<HandItem_Shoot>();
-        shoot.shootSpeed = 40f;
-        shoot.recoil = 0.3f;
-        shoot.maxRecoilMagnitude = 0.06f;
-        item.handItemAsset = shoot;
     }
 
     // A material with a main texture of one colour and darker odd rows.

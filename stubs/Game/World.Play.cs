@@ -1,6 +1,6 @@
 // Stand-in for what the game holds for playing a map: item prefabs (rebar, explosive rebar, a flare
 // gun that shoots a projectile, a note, pitons, food), a crate entity, perks and binding perks, a
-// trinket, the HUD text whose font world texts borrow, and a level holding a vending machine prop.
+// trinket, and the HUD text whose font world texts borrow.
 using TMPro;
 using UnityEngine;
 
@@ -35,7 +35,12 @@ public static partial class World
             database.itemPrefabs.Add(go);
             return item;
         }
-        var rebar = Item("Item_Rebar");
+        // The rebar is thrown from the hand, and its throw pushes the player back.
+        var throwRebar = ScriptableObject.CreateInstance<HandItem_Shoot>();
+        throwRebar.shootSpeed = 40f;
+        throwRebar.recoil = 0.3f;
+        throwRebar.maxRecoilMagnitude = 0.06f;
+        Item("Item_Rebar", throwRebar);
         Item("Item_Rebar_Explosive");
         var flare = new GameObject("Flare_Projectile");
         flare.transform.SetParent(prefabs.transform, false);
@@ -74,29 +79,5 @@ public static partial class World
         var hud = new GameObject("HUD_Text").AddComponent<TextMeshProUGUI>();
         hud.font = ScriptableObject.CreateInstance<TMP_FontAsset>();
         hud.font.name = "HUD Font";
-
-        // A level (kept as an asset, inactive) with a vending machine facing its spawn, in a database
-        // of its own, as the game keeps its levels in more than one.
-        var root = new GameObject("M1_Silos_Air_01");
-        root.SetActive(false);
-        var entities = new GameObject("Entities (1)").transform;
-        entities.SetParent(root.transform, false);
-        var machine = new GameObject("Prop_VendingMachine");
-        machine.transform.SetParent(entities, false);
-        machine.transform.localPosition = new Vector3(2, 0, 3);
-        Body(machine.transform, "Body", new Vector3(1.2f, 2f, 0.8f)).transform.localPosition = Vector3.up;
-        var vending = machine.AddComponent<ENV_VendingMachine>();
-        vending.purchaseList.Add(new ENV_VendingMachine.Purchase { name = "Rebar", itemObject = rebar, price = 5 });
-        vending.buttons = new[] { new ENV_VendingMachine.VendingButton(), new ENV_VendingMachine.VendingButton() };
-        var spawn = new GameObject("Spawn").transform;
-        spawn.SetParent(root.transform, false);
-        spawn.localPosition = new Vector3(2, 0, 6);
-        var level = root.AddComponent<M_Level>();
-        level.levelName = "M1_Silos_Air_01";
-        level.spawnPosition = level.levelEntrance = level.levelExit = spawn;
-        var props = ScriptableObject.CreateInstance<WKAssetDatabase>();
-        props.id = "props";
-        props.levelAssets.Add(M_Level.LevelAssetHolder.GetNewHolderFromLevel(level));
-        CL_AssetManager.AddNewDatabase(props.id, props);
     }
 }
