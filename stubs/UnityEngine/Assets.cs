@@ -13,7 +13,6 @@ namespace UnityEngine.AddressableAssets
 
         public AssetReference(string guid) { m_AssetGUID = guid; }
 
-        public string AssetGUID => m_AssetGUID;
         public object RuntimeKey => m_AssetGUID;
     }
 

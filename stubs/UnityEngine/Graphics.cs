@@ -47,7 +47,6 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(string name, float value) => globalFloats[name] = value;
         public static void SetGlobalVector(string name, Vector4 value) => globalVectors[name] = value;
-        public static void SetGlobalColor(string name, Color value) => globalVectors[name] = value;
         public static float GetGlobalFloat(string name) => globalFloats.TryGetValue(name, out var v) ? v : 0f;
         public static Vector4 GetGlobalVector(string name) => globalVectors.TryGetValue(name, out var v) ? v : default;
 
@@ -58,8 +57,6 @@ namespace UnityEngine
         }
 
         // For a host to print: every global float and vector (colours included) set so far.
-        public static IReadOnlyDictionary<string, float> GlobalFloats => globalFloats;
-        public static IReadOnlyDictionary<string, Vector4> GlobalVectors => globalVectors;
     }
 
     public class Material : Object
@@ -104,7 +101,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => Set(floats, name, value, ShaderPropertyType.Float);
         public Color GetColor(string name) => vectors.TryGetValue(name, out var v) ? v : default(Color);
         public void SetColor(string name, Color value) => Set(vectors, name, value, ShaderPropertyType.Color);
-        public void SetVector(string name, Vector4 value) => Set(vectors, name, value, ShaderPropertyType.Vector);
 
         Vector4 Tiling(string name) => tiling.TryGetValue(name, out var st) ? st : new Vector4(1, 1, 0, 0);
         public void SetTextureScale(string name, Vector2 value)
@@ -202,15 +198,6 @@ namespace UnityEngine
             var p = Readable();
             CheckSize(colors.Length);
             for (int i = 0; i < p.Length; i++) p[i] = colors[i];
-        }
-
-        public Color32[] GetPixels32() => (Color32[])Readable().Clone();
-
-        public Color GetPixel(int x, int y)
-        {
-            var p = Readable();
-            int Wrap(int v, int n) => wrapMode == TextureWrapMode.Repeat ? ((v % n) + n) % n : Math.Clamp(v, 0, n - 1);
-            return p[Wrap(y, height) * width + Wrap(x, width)];
         }
 
         // Copies a block of the active render texture into this texture at (destX, destY).

@@ -39,7 +39,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
 
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
-        public int vertexCount => verts.Length;
 
         // All sub-meshes' triangles; setting them leaves one sub-mesh.
         public int[] triangles
@@ -77,7 +76,6 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
-        public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
 
         public void RecalculateBounds()
         {

@@ -22,7 +22,6 @@ namespace UnityEngine.Events
 
         public int GetPersistentEventCount() => 0;
         public Object GetPersistentTarget(int index) => null;
-        public void RemoveAllListeners() => listeners.Clear();
 
         // Listeners added while the event runs wait for its next Invoke.
         private protected void Each<T>(Action<T> call) where T : Delegate
@@ -67,7 +66,6 @@ namespace UnityEngine.UI
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
         public FitMode horizontalFit { get; set; }
-        public FitMode verticalFit { get; set; }
     }
 }
 
@@ -92,37 +90,15 @@ namespace UnityEngine.SceneManagement
     {
         // Scene names by handle; handle 0 is no scene.
         static readonly List<string> names = new List<string> { null, "Main" };
-        static Scene active = new Scene(1);
+        static readonly Scene active = new Scene(1);
 
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
-        internal static void Reset()
-        {
-            names.RemoveRange(2, names.Count - 2);
-            active = new Scene(1);
-            activeSceneChanged = null;
-        }
+        internal static void Reset() => activeSceneChanged = null;
 
         internal static string NameOf(int handle) => handle > 0 && handle < names.Count ? names[handle] : null;
 
         public static Scene GetActiveScene() => active;
-
-        // A new empty scene; objects made after it becomes active belong to it.
-        public static Scene CreateScene(string sceneName)
-        {
-            names.Add(sceneName);
-            return new Scene(names.Count - 1);
-        }
-
-        // Host hook as well: making another scene active raises activeSceneChanged(old, new).
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.IsValid()) return false;
-            var old = active;
-            active = scene;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
     }
 }
 

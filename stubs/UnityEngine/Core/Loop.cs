@@ -77,7 +77,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float realtimeSinceStartup { get; internal set; }
         public static float timeScale { get; set; } = 1f;
@@ -92,11 +91,6 @@ namespace UnityEngine
         public static void LogException(Exception e) => Console.WriteLine("[Debug exception] " + e);
     }
 
-    public static partial class Application
-    {
-        public static bool isPlaying => true;
-        public static string dataPath { get; set; } = AppContext.BaseDirectory;
-    }
 
     /// <summary>
     /// The frame loop that the host drives: each Frame advances time by one fixed step and runs

@@ -30,7 +30,6 @@ namespace UnityEngine
 
         public virtual string name { get => objName; set => objName = value ?? ""; }
         public HideFlags hideFlags;
-        public int GetInstanceID() => id;
         public override string ToString() => $"{name} ({GetType().FullName})";
 
         public static bool operator ==(Object a, Object b)
@@ -198,8 +197,6 @@ namespace UnityEngine
 
     public partial class AsyncOperation : YieldInstruction
     {
-        public bool isDone => true;
-        public float progress => 1f;
     }
 
     public static partial class Resources
