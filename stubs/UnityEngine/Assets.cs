@@ -1,5 +1,5 @@
 // Stand-in for the engine's addressable assets: asset references and loads by key, which finish at
-// once. A host says what a key loads with Addressables.Register.
+// once.
 using System;
 using System.Collections.Generic;
 using UnityEngine.ResourceManagement.AsyncOperations;
@@ -24,16 +24,9 @@ namespace UnityEngine.AddressableAssets
 
     public static class Addressables
     {
-        static readonly Dictionary<object, Object> assets = new Dictionary<object, Object>();
-
-        // Host hook: the asset that a key loads.
-        public static void Register(object key, Object asset) => assets[key] = asset;
-        internal static void Reset() => assets.Clear();
-
+        // The stand-in world keeps its levels in the asset databases, so no key loads anything here.
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
-            => key != null && assets.TryGetValue(key, out var a) && a is TObject t
-                ? new AsyncOperationHandle<TObject>(t, null)
-                : new AsyncOperationHandle<TObject>(default, new KeyNotFoundException($"Invalid key '{key}' for a {typeof(TObject).Name}."));
+            => new AsyncOperationHandle<TObject>(default, new KeyNotFoundException($"Invalid key '{key}' for a {typeof(TObject).Name}."));
     }
 }
 

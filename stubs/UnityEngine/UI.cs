@@ -113,7 +113,7 @@ namespace UnityEngine
     }
 
     // What a fresh game process starts without: shader globals, pressed keys, scenes and their
-    // listeners, registered addressables, the active render texture.
+    // listeners, the active render texture.
     internal static class EngineState
     {
         internal static void Reset()
@@ -121,7 +121,6 @@ namespace UnityEngine
             Shader.ResetGlobals();
             InputState.NextFrame();
             SceneManager.Reset();
-            AddressableAssets.Addressables.Reset();
             RenderTexture.active = null;
         }
     }
