@@ -322,6 +322,9 @@ namespace WKMapLoader
             // The floor under the player supplies both the solid layer for map geometry and the
             // material the blockout is cloned from.
             if (player != null) SampleFloor(player, out solidLayer, out floorMat);
+            // Inside a map the floor is one of our own materials; the game material its blockout
+            // was cloned from stands in for it.
+            if (floorMat != null && floorMat.name.StartsWith("WKMap_")) floorMat = blockoutSource;
             // With no floor hit, the blockout falls back to a Dark Machine material with a
             // texture, then to any renderer's material.
             if (floorMat == null) floorMat = FallbackWallMaterial();
@@ -798,9 +801,9 @@ namespace WKMapLoader
                 }
                 return;
             }
-            // 'reset' clears stored overrides only; live materials keep their values until a
-            // reload rebuilds them.
-            if (args[0] == "reset") { matOverrides.Clear(); Say("Material overrides cleared - F8 to reload."); return; }
+            // 'reset' clears stored overrides and builds a fresh blockout from the game material for
+            // the next load; live materials keep their values until a reload.
+            if (args[0] == "reset") { matOverrides.Clear(); blockoutMat = null; MakeBlockoutMaterial(blockoutSource); Say("Material overrides cleared - F8 to reload."); return; }
             if (args.Length < 2) { Say("mapmat <property> <value>"); return; }
             try
             {

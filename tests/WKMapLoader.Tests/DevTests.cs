@@ -170,19 +170,23 @@ public class DevTests
     public void MapmatListsSetsReplaysAndResetsByValueType()
     {
         var output = Dev().Type("mapmat", "loadmap plain", "@wait 1", "mapmat", "mapmat _Color 0.5", "mapmat _Smoothness 0.8",
-            "mapmat _MainTex white", "mapmat _NoiseTex other", "mapmat _Shimmer abc", "@key F8", "@wait 1", "mapmat", "mapmat reset");
+            "mapmat _MainTex white", "mapmat _NoiseTex other", "mapmat _Shimmer abc", "@key F8", "@wait 1", "mapmat", "mapmat reset",
+            "@key F8", "@wait 1", "mapmat");
         Assert.Contains("Load a custom map first.", output);
         Assert.Contains("_MainTex (Texture) = WKMap_BlockoutTex", output);
         Assert.Contains("_Smoothness (Float) = 0.2", output);
         Assert.Contains("_Color = 0.5 on 1 map materials.", output);
         Assert.Contains("mapmat failed: ", output);
-        var reloaded = output.Substring(output.LastIndexOf("Map 'plain' ready."));
+        var cleared = output.LastIndexOf("Material overrides cleared - F8 to reload.");
+        var reloaded = output.Substring(0, cleared).Substring(output.LastIndexOf("Map 'plain' ready.", cleared));
         Assert.Contains("_MainTex (Texture) = UnityWhite", reloaded);
         Assert.Contains("_NoiseTex (Texture) = UnityGrey", reloaded);
         Assert.Contains("_Color (Color) = RGBA(0.500, 0.500, 0.500, 1.000)", reloaded);
         Assert.Contains("_Smoothness (Float) = 0.8", reloaded);
         Assert.Contains("_Shimmer (Float) = 0", reloaded);
-        Assert.Contains("Material overrides cleared - F8 to reload.", output);
+        var reset = output.Substring(output.LastIndexOf("Map 'plain' ready."));
+        Assert.Contains("_Smoothness (Float) = 0.2", reset);
+        Assert.Contains("_Color (Color) = RGBA(1.000, 1.000, 1.000, 1.000)", reset);
     }
 
     [Fact]
