@@ -201,12 +201,13 @@ namespace WKMapLoader
                 UI_Gamemode_Button any = Resources.FindObjectsOfTypeAll<UI_Gamemode_Button>().FirstOrDefault(c => c.gameObject.scene == scene);
                 if (any == null) { Plugin.Log.LogWarning("No level card found to copy - CUSTOM tab left empty."); return; }
                 // The fallback card is placed straight under the page, so the clearing below
-                // removes every other child of the page.
+                // leaves the page alone.
                 cardTemplate = UnityEngine.Object.Instantiate(any, page.transform);
             }
             // drop everything next to the chosen card
-            foreach (Transform t in cardTemplate.transform.parent.Cast<Transform>().ToList())
-                if (t != cardTemplate.transform) UnityEngine.Object.Destroy(t.gameObject);
+            if (cards.Length > 0)
+                foreach (Transform t in cardTemplate.transform.parent.Cast<Transform>().ToList())
+                    if (t != cardTemplate.transform) UnityEngine.Object.Destroy(t.gameObject);
 
             tab.firstSelect = FillCards(cardTemplate, maps);
             Plugin.Log.LogInfo(string.Format("Built-in Custom tab enabled with {0} map card(s): {1}", maps.Count, string.Join(", ", maps.Select(p => Path.GetFileNameWithoutExtension(p)).ToArray())));

@@ -222,9 +222,10 @@ namespace WKMapLoader
                 cardTemplate = UnityEngine.Object.Instantiate(any, page.transform);
             }
             // Children are copied to a list before destroying. Every sibling of the template goes,
-            // not only cards.
-            foreach (Transform child in cardTemplate.transform.parent.Cast<Transform>().ToList())
-                if (child != cardTemplate.transform) UnityEngine.Object.Destroy(child.gameObject);
+            // not only cards; a card borrowed onto a page with none keeps the page's other children.
+            if (cards.Length > 0)
+                foreach (Transform child in cardTemplate.transform.parent.Cast<Transform>().ToList())
+                    if (child != cardTemplate.transform) UnityEngine.Object.Destroy(child.gameObject);
 
             tab.firstSelect = FillCards(cardTemplate, maps);
             Plugin.Log.LogInfo(string.Format("Built-in Custom tab enabled with {0} map card(s): {1}",

@@ -62,7 +62,7 @@ namespace WKMapLoader
             var def = ItemTools.FindPerk(word);
             if (def == null)
             { Plugin.Say("No perk matching '" + word + "'. Perks: " + string.Join(", ",
-                CL_AssetManager.GetFullCombinedAssetDatabase().perkAssets.Where(k => k != null).Select(k => k.id))); return; }
+                CL_AssetManager.GetFullCombinedAssetDatabase().perkAssets?.Where(k => k != null).Select(k => k.id) ?? Enumerable.Empty<string>())); return; }
             var applied = p.AddPerk(def);
             // Seconds of zero or less keep the perk until Reset.
             perks.Add((applied, seconds > 0 ? Time.time + seconds : float.MaxValue));

@@ -59,7 +59,7 @@ namespace WKMapLoader
                 // Down onto whatever lies below, up to 6 m.
                 bool hit = Physics.Raycast(pos + Vector3.up * 0.5f, -Vector3.up, out var hitInfo, 6f,
                                            ~0, QueryTriggerInteraction.Ignore);
-                if (hit) { pos = hitInfo.point; rot = Quaternion.LookRotation(hitInfo.normal); }
+                if (hit) { pos = hitInfo.point; rot = Quaternion.FromToRotation(Vector3.up, hitInfo.normal); }
 
                 // Pickups lie at a random turn and tilt.
                 if (entity.GetComponentInChildren<Item_Object>(true) != null)

@@ -53,14 +53,16 @@ public static class MapApi
 
     internal static void RaiseReset()
     {
-        // One failing subscriber is logged rather than thrown, but the subscribers after it in the
-        // list are not called.
-        try { MapReset?.Invoke(); } catch (Exception e) { Plugin.Log.LogError(e); }
+        // One failing subscriber is logged rather than thrown, and the subscribers after it in the
+        // list are still called.
+        foreach (Action run in MapReset?.GetInvocationList() ?? Array.Empty<Delegate>())
+            try { run(); } catch (Exception e) { Plugin.Log.LogError(e); }
     }
 
     internal static void RaiseTick()
     {
-        try { Tick?.Invoke(); } catch (Exception e) { Plugin.Log.LogError(e); }
+        foreach (Action run in Tick?.GetInvocationList() ?? Array.Empty<Delegate>())
+            try { run(); } catch (Exception e) { Plugin.Log.LogError(e); }
     }
 
     public static void ShowTitle(string text) => MapSession.ShowTitle(text);

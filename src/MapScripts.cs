@@ -443,17 +443,16 @@ namespace WKMapLoader
             {
                 if (call == null) continue;
                 FieldInfo targetField = call.GetType().GetField("m_Target", BindingFlags.Instance | BindingFlags.NonPublic);
+                // As with fields, a swap that returns nothing keeps the old reference.
                 if (targetField?.GetValue(call) is Object target && target != null)
                 {
-                    Object picked = swap(target);
-                    if (picked != target) { targetField.SetValue(call, picked); wired = true; }
+                    if (swap(target) is Object picked && picked != target) { targetField.SetValue(call, picked); wired = true; }
                 }
                 object arg = call.GetType().GetField("m_Arguments", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(call);
                 FieldInfo objectArg = arg?.GetType().GetField("m_ObjectArgument", BindingFlags.Instance | BindingFlags.NonPublic);
                 if (objectArg?.GetValue(arg) is Object value && value != null)
                 {
-                    Object picked = swap(value);
-                    if (picked != value) { objectArg.SetValue(arg, picked); wired = true; }
+                    if (swap(value) is Object picked && picked != value) { objectArg.SetValue(arg, picked); wired = true; }
                 }
             }
             // Re-wired calls need the event's call cache rebuilt.

@@ -249,7 +249,9 @@ namespace WKMapLoader
             if (flare.Item1 == null)
             {
                 Plugin.Log.LogWarning("Flare projectile not found - no fireworks.");
-                // Cleared so a later Win may try again.
+                // Cleared a frame later, once Win has stored this coroutine, so a later Win may try
+                // again.
+                yield return null;
                 fireworks = null;
                 yield break;
             }

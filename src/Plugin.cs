@@ -1000,7 +1000,9 @@ namespace WKMapLoader
                 try
                 {
                     string file = Path.Combine(dir, Safe(mname) + ".png");
-                    File.WriteAllBytes(file, ReadableCopy(tex).EncodeToPNG());
+                    var copy = ReadableCopy(tex);
+                    File.WriteAllBytes(file, copy.EncodeToPNG());
+                    UnityEngine.Object.Destroy(copy);
                     n++;
                 }
                 catch (Exception e) { Log.LogWarning($"Could not save {mname}: {e.Message}"); }

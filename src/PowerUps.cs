@@ -104,8 +104,9 @@ internal static class PowerUps
         {
             if (p.go == null || now - p.born > Life) { if (p.go != null) UnityEngine.Object.Destroy(p.go); live.Remove(p); continue; }
             float age = now - p.born;
-            // Bobs 0.12 up and down around home; home is kept apart so the bobbing never drifts.
-            p.go.transform.position = p.home + Vector3.up * Mathf.Sin(age * 2.0f) * 0.12f;
+            // Bobs 0.12 up and down around home, its place under its parent; home is kept apart so
+            // the bobbing never drifts.
+            p.go.transform.localPosition = p.home + Vector3.up * Mathf.Sin(age * 2.0f) * 0.12f;
             p.go.transform.rotation = Quaternion.Euler(0f, age * 90f, 0f);
             if (player == null) continue;
             // A touch from the feet point or from the camera counts, whichever is closer.
@@ -137,7 +138,7 @@ internal static class PowerUps
         go.transform.localScale *= 3f;
         go.AddComponent<MeshFilter>().sharedMesh = MeshFor(kind);
         go.AddComponent<MeshRenderer>().sharedMaterial = GlowGame.LitMaterial(tintedMat, Colors[(int)kind], byPath: true);
-        live.Add(new Pickup { go = go, kind = kind, lane = lane, born = Time.time, home = home });
+        live.Add(new Pickup { go = go, kind = kind, lane = lane, born = Time.time, home = go.transform.localPosition });
     }
 
     static void Apply(Kind kind, ENT_Player p)
@@ -183,7 +184,7 @@ internal static class PowerUps
         // the asset list decides which match is used.
         var perk = CL_AssetManager.GetFullCombinedAssetDatabase().perkAssets
             ?.FirstOrDefault(k => k != null && ((k.id ?? "").ToLowerInvariant().Contains(word) || (k.title ?? "").ToLowerInvariant().Contains(word)));
-        if (perk == null) { Plugin.Say("Power-up: no perk matching '" + word + "'. Perks: " + string.Join(", ", CL_AssetManager.GetFullCombinedAssetDatabase().perkAssets.Where(k => k != null).Select(k => k.id))); return; }
+        if (perk == null) { Plugin.Say("Power-up: no perk matching '" + word + "'. Perks: " + string.Join(", ", CL_AssetManager.GetFullCombinedAssetDatabase().perkAssets?.Where(k => k != null).Select(k => k.id) ?? Enumerable.Empty<string>())); return; }
         var added = p.AddPerk(perk, 1, true);
         // The perk that comes back from AddPerk is stored, because that is what RemovePerk later
         // takes off.

@@ -256,7 +256,9 @@ internal static class Prefabs
                             return o;
                         });
             wave = new List<GameObject>();
-            foreach (var r in found)
+            // Groups before their parts, so a part whose group is brought along is copied only
+            // inside it.
+            foreach (var r in found.OrderBy(t => t.GetComponentsInParent<Transform>(true).Length))
             {
                 // An earlier entry in this pass may already have copied this one as a child.
                 if (pairs.ContainsKey(r.gameObject)) continue;

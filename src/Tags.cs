@@ -158,7 +158,7 @@ namespace WKMapLoader
             if (asset == null)
             {
                 Plugin.Say($"No perk matching '{word}'. Perks: " + string.Join(", ",
-                    CL_AssetManager.GetFullCombinedAssetDatabase().perkAssets.Where(k => k != null).Select(k => k.id)));
+                    CL_AssetManager.GetFullCombinedAssetDatabase().perkAssets?.Where(k => k != null).Select(k => k.id) ?? Enumerable.Empty<string>()));
                 return;
             }
             Add(p, asset, seconds);

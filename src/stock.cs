@@ -40,8 +40,9 @@ namespace WKMapLoader
                     // "Pipe x3" gives "Pipe" three times. A count needs a space before the x, so
                     // "Boxx3" stays one name.
                     Match m = Regex.Match(s, @"^(.*\S)\s+x(\d+)$");
-                    // Counts are held to 1 to 20: "x0" gives 1 and "x50" gives 20.
-                    int count = m.Success ? Mathf.Clamp(int.Parse(m.Groups[2].Value), 1, 20) : 1;
+                    // Counts are held to 1 to 20: "x0" gives 1, and "x50" or a count too long for
+                    // an int gives 20.
+                    int count = m.Success ? (int.TryParse(m.Groups[2].Value, out int n) ? Mathf.Clamp(n, 1, 20) : 20) : 1;
                     for (int i = 0; i < count; i++) names.Add(m.Success ? m.Groups[1].Value : s);
                 }
             return names;

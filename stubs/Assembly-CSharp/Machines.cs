@@ -1,4 +1,4 @@
-// Stand-in for the game's machines: vending machines and vendors, lockers, recyclers, computers and their perk page.
+// Stand-in for the game's machines: vending machines and vendors, lockers, recyclers, computers and their perk page, silo doors.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -91,6 +91,13 @@ public class UT_FacilityUpgrade_Activator : MonoBehaviour
 
 public class UT_IronKnuckleModeEnable : MonoBehaviour
 {
+}
+
+// A silo door; it links to the door frame of its level and to the light on that frame.
+public class ENV_SiloDoor : MonoBehaviour
+{
+    public Transform frameLight;
+    public GameObject frame;
 }
 
 public class OS_Computer_Interface : MonoBehaviour

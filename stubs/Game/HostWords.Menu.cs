@@ -14,7 +14,8 @@ public partial class Host
         switch (word)
         {
             case "menu":
-                var group = World.OpenPlayMenu(a.Length > 0 && a[0].Equals("custom", StringComparison.OrdinalIgnoreCase));
+                var group = World.OpenPlayMenu(a.Length > 0 && a[0].Equals("custom", StringComparison.OrdinalIgnoreCase),
+                    a.Length > 1 && a[1].Equals("empty", StringComparison.OrdinalIgnoreCase));
                 EngineLoop.Frame(); // its Start runs
                 Console.WriteLine("[Host] Play menu tabs: " + string.Join(", ", group.tabs.Select(t =>
                     $"{TabLabel(t)} (x {((RectTransform)t.button.transform).anchoredPosition.x:0}{(t.button.gameObject.activeSelf ? "" : ", hidden")})")));

@@ -83,7 +83,7 @@ public partial class Host
                     var bounds = thing.GetComponentsInChildren<Renderer>().Select(r => r.bounds).ToList();
                     Say($"{thing.GetType().Name} '{thing.name}' at {At(thing.transform.position)}" +
                         (bounds.Count > 0 ? $", its bottom at y {Num(bounds.Min(b => b.min.y))}" : "") +
-                        $", in '{(thing.transform.root != thing.transform ? thing.transform.root.name : "the scene")}'");
+                        $", in '{(thing.transform.root != thing.transform ? thing.transform.root.name : "the scene")}', up {At(thing.transform.up)}");
                 }
                 int flying = Object.FindObjectsOfType<Projectile>().Length;
                 if (flying > 0) Say($"{flying} projectiles in flight");

@@ -1,7 +1,7 @@
 // Stand-in for the game's machines in its level assets: a vending machine with four buttons, a card
 // reader and a price screen, and an upgrade computer whose perk page offers the game's perks; each
-// sits in a level at the path where the game keeps it. Also the items the machine sells and the
-// game's perks.
+// sits in a level at the path where the game keeps it, as does a silo door that links to the frame
+// around it. Also the items the machine sells and the game's perks.
 using TMPro;
 using UnityEngine;
 
@@ -42,6 +42,11 @@ public static partial class World
         var os = MachinePart(console, "OS", Vector3.zero).AddComponent<OS_Manager>();
         os.worldInterface = computer;
         MachinePart(os.gameObject, "App_Perks", Vector3.zero).AddComponent<App_PerkPage>();
+
+        var door = PropLevel(database, "M1_Silos_Broken_01", "SiloDoor (1)", new Vector3(3, 3, 0.3f)).AddComponent<ENV_SiloDoor>();
+        door.frame = MachinePart(MachinePart(MachinePart(door.transform.parent.gameObject, "M1_Broken_01", Vector3.zero), "Level_Hull", Vector3.zero),
+            "LU_Transition_Entrance_01", new Vector3(0, 0, -1));
+        door.frameLight = MachinePart(door.frame, "Door Light", new Vector3(0, 3.5f, 0)).transform;
     }
 
     static Item_Object MachineItem(WKAssetDatabase database, string name)

@@ -40,9 +40,10 @@ public static partial class World
 
     /// <summary>
     /// Back at the main menu with the Play menu open: tabs CAMPAIGN and EVENTS, each page with a
-    /// heading and one card; withCustom adds the developer-only Custom tab some builds carry.
+    /// heading and one card; withCustom adds the developer-only Custom tab some builds carry, its
+    /// page without a card when customEmpty.
     /// </summary>
-    public static UI_TabGroup OpenPlayMenu(bool withCustom)
+    public static UI_TabGroup OpenPlayMenu(bool withCustom, bool customEmpty)
     {
         WorldLoader.instance.RestartGenerationFromLevelList(new WorldLoader.GenerationParameters());
         if (ENT_Player.playerObject != null)
@@ -58,11 +59,11 @@ public static partial class World
         var pages = MenuRect("Pages", PlayMenu.transform, 1200, 600);
         group.tabs.Add(MenuTab("CAMPAIGN", campaign, bar, pages, false));
         group.tabs.Add(MenuTab("EVENTS", eventMode, bar, pages, false));
-        if (withCustom) group.tabs.Add(MenuTab("Custom", testMode, bar, pages, true));
+        if (withCustom) group.tabs.Add(MenuTab("Custom", customEmpty ? null : testMode, bar, pages, true));
         return group;
     }
 
-    // A tab button on the bar, 200 apart, and its page with a heading and a rail of one card.
+    // A tab button on the bar, 200 apart, and its page with a heading and a rail of one card (none without a mode).
     static UI_TabGroup.Tab MenuTab(string name, M_Gamemode mode, Transform bar, Transform pages, bool onlyDev)
     {
         var button = MenuRect(name + " Tab", bar, 180, 40);
@@ -73,12 +74,17 @@ public static partial class World
         MenuRect("Heading", page, 400, 60).gameObject.AddComponent<TextMeshProUGUI>().text = name;
         var rail = MenuRect("Content", page, 1200, 400);
         rail.gameObject.AddComponent<HorizontalLayoutGroup>();
-        var card = MenuRect("Card " + mode.gamemodeName, rail, 300, 400);
-        card.gameObject.AddComponent<UI_Gamemode_Button>().gamemode = mode;
+        Button first = null;
+        if (mode != null)
+        {
+            var card = MenuRect("Card " + mode.gamemodeName, rail, 300, 400);
+            card.gameObject.AddComponent<UI_Gamemode_Button>().gamemode = mode;
+            first = card.gameObject.AddComponent<Button>();
+        }
         return new UI_TabGroup.Tab
         {
             name = name, button = button.gameObject.AddComponent<Button>(), tabObject = page.gameObject,
-            buttonText = label, firstSelect = card.gameObject.AddComponent<Button>(), onlyDev = onlyDev,
+            buttonText = label, firstSelect = first, onlyDev = onlyDev,
         };
     }
 

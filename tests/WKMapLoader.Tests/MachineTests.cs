@@ -50,6 +50,13 @@ public class MachineTests
     }
 
     [Fact]
+    public void APlacedPieceBringsItsLinkedPartsOnce()
+    {
+        // The door links to the light on its frame before the frame: the frame is brought whole.
+        Assert.Contains("placeprefab: silo_door_1 at (0.00, 1.50, 3.00), with 1 linked part(s) from its level", Run("silo_door"));
+    }
+
+    [Fact]
     public void NamesRepeatCountsHeldToOneToTwenty()
     {
         var names = Stock.Names(new[] { "itemstock Pipe x3, Boxx3, Flare x0", "perkstock Grip", "itemstock 'Rope x50'" }, "itemstock");

@@ -68,11 +68,12 @@ public class MenuTests
         var g = new GameRun();
         g.Map("cave", Floor);
 
-        var output = g.Type("@menu custom", "@tab CUSTOM", "@card cave", "@wait 1", "@where");
+        var output = g.Type("@menu custom", "@tab CUSTOM", "@card cave", "@wait 1", "@where", "@menu custom empty", "@tab CUSTOM");
 
         Assert.Contains("[Host] Play menu tabs: CAMPAIGN (x 0), EVENTS (x 200), CUSTOM (x 400)\n", output);
-        Assert.Contains("[Host] page 'Custom': 1 card(s)\n[Host] Card cave: capsule 'CAVE'", output);
         Assert.Contains("level 'map_cave'", output);
+        // A page with no card of its own borrows one and keeps its heading.
+        Assert.Equal(2, Regex.Matches(output, @"\[Host\] page 'Custom': 1 card\(s\)\n\[Host\] Card cave: capsule 'CAVE'").Count);
     }
 
     [Theory]

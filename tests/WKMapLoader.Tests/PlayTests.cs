@@ -188,7 +188,7 @@ public class PlayTests
             Button("Bad", "giveitem; teleport nowhere; msg 'still runs'"), Part("Next", 1, 1, 5, "button; map other"));
         var output = g.Type("loadmap m", "@wait 1", "@goto 5 0 -3", "@wait 0.2", "@goto 5 0 3", "@wait 0.2", "@world",
             "@press Bad", "@press Next", "@wait 1", "@where");
-        Assert.Contains("GameEntity 'Prop_Crate(Clone)' at (5.00, 0.97, -3.00), its bottom at y 0.47, in 'map_m(Clone)'", output);
+        Assert.Contains("GameEntity 'Prop_Crate(Clone)' at (5.00, 0.97, -3.00), its bottom at y 0.47, in 'map_m(Clone)', up (0.00, 1.00, 0.00)", output);
         Assert.Matches(@"ENV_VendingMachine 'prop_vendingmachine_1' at \(5\.00, [\d.]+, 3\.00\), its bottom at y 0, in 'map_m\(Clone\)'", output);
         InOrder(output, "Action 'giveitem' failed", "No 'point nowhere' in this map.", "[Header] still runs",
             "Loading map 'other'", "level 'map_other'");

@@ -150,6 +150,15 @@ namespace UnityEngine
             set => this = Euler(value);
         }
 
+        // The shortest turn that carries one direction onto the other.
+        public static Quaternion FromToRotation(Vector3 from, Vector3 to)
+        {
+            Vector3 a = from.normalized, b = to.normalized, c = Vector3.Cross(a, b);
+            float d = Vector3.Dot(a, b);
+            if (d < -0.99999f) return AngleAxis(180f, Vector3.Cross(a, Math.Abs(a.x) < 0.9f ? Vector3.right : Vector3.up));
+            return new Quaternion(c.x, c.y, c.z, 1f + d).normalized;
+        }
+
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
