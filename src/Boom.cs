@@ -46,8 +46,8 @@ namespace WKMapLoader
         {
             var p = ENT_Player.playerObject;
             if (p == null || ex == null || p.noclip) return;
-            Vector3 c = ex.transform.position, P = p.transform.position;
-            float d = Vector3.Distance(c, P);
+            Vector3 c = ex.transform.position, pos = p.transform.position;
+            float d = Vector3.Distance(c, pos);
             if (d > ex.maxDistance + 1f) return;          // the player wasn't in this blast
             // A new blast closes any open attempt, so chained boom-bars are logged as separate
             // samples, each measured from where the player was at its detonation.
@@ -56,27 +56,27 @@ namespace WKMapLoader
             {
                 midAir = !p.IsGrounded(false),            // true = done while airborne
                 blastDist = d,
-                angleFromUp = Vector3.Angle((P - c).normalized, Vector3.up),
+                angleFromUp = Vector3.Angle((pos - c).normalized, Vector3.up),
             };
             // A mid-air blast counts as already airborne, so landing alone can end it without
             // first seeing a non-grounded tick.
-            start = lastPos = P; apex = P.y; startTime = Time.time; sawAir = cur.midAir;
+            start = lastPos = pos; apex = pos.y; startTime = Time.time; sawAir = cur.midAir;
         }
 
         /// <summary>Called each movement tick.</summary>
         public static void Track(ENT_Player p)
         {
             if (cur == null || p == null) return;
-            Vector3 P = p.transform.position;
+            Vector3 pos = p.transform.position;
             float dt = Time.deltaTime;
             // Peak speed is only sampled in the first 0.25 s after the blast, so later falls or
             // wall-runs cannot raise launchSpeed.
             if (Time.time - startTime < 0.25f && dt > 0)
-                cur.launchSpeed = Mathf.Max(cur.launchSpeed, (P - lastPos).magnitude / dt);
-            lastPos = P;
+                cur.launchSpeed = Mathf.Max(cur.launchSpeed, (pos - lastPos).magnitude / dt);
+            lastPos = pos;
             // Tracks the highest y reached since the blast; rise is measured against this, so a
             // dip before climbing does not lower the result.
-            apex = Mathf.Max(apex, P.y);
+            apex = Mathf.Max(apex, pos.y);
             bool grounded = p.IsGrounded(false);
             if (!grounded) sawAir = true;
             // Attempt ends: he was airborne and has landed, or something grabbed him, or too long.
@@ -174,8 +174,7 @@ namespace WKMapLoader
                     sb.AppendLine($"    blast distance: launches that worked were " +
                                   $"{worked.Min(a => a.blastDist):0.0}-{worked.Max(a => a.blastDist):0.0} m from the blast");
             }
-            string how;
-            if (PerBarHeights(out _, out _, out how))
+            if (PerBarHeights(out _, out _, out var how))
                 sb.AppendLine("  Course sizing: " + how);
             // Splitting into lines lets each report row be shown as its own message.
             foreach (var line in sb.ToString().TrimEnd().Split('\n'))

@@ -14,7 +14,7 @@ namespace WKMapLoader
         /// Every label this component made. Refresh destroys them all before building new ones, so
         /// calling it again never stacks labels.
         /// </summary>
-        private readonly List<TMPro.TextMeshPro> made = new List<TMPro.TextMeshPro>();
+        private readonly List<TextMeshPro> made = new List<TextMeshPro>();
         /// <summary>
         /// size is the distance to the nearest other card, or 0.4 when there is none. It sets the
         /// hit radius, the label box and the label's height above the card.
@@ -85,7 +85,7 @@ namespace WKMapLoader
         {
             if (!started)
                 return; // too early, the machine's buttons aren't set up yet
-            foreach (TMPro.TextMeshPro old in made)
+            foreach (TextMeshPro old in made)
             {
                 if (old != null)
                     Object.Destroy(old.gameObject);
@@ -131,7 +131,7 @@ namespace WKMapLoader
                 txt.outlineColor = Color.black;
                 txt.text = Stock.NameOf(button.purchase);
                 made.Add(txt);
-                this.cards.Add((pic, size, txt));
+                cards.Add((pic, size, txt));
                 // Hidden until LateUpdate finds the card pointed at.
                 go.SetActive(false);
             }

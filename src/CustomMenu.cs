@@ -172,9 +172,9 @@ namespace WKMapLoader
                 RectTransform last = cells.Last();
                 // The step repeats the gap between the last two cells: cells at x 0, 200, 400 put
                 // the new tab at 600. A lone 180-wide cell gives 196.
-                float pitch2 = cells.Count > 1 ? last.anchoredPosition.x - cells[cells.Count - 2].anchoredPosition.x
+                float step = cells.Count > 1 ? last.anchoredPosition.x - cells[cells.Count - 2].anchoredPosition.x
                                                : last.rect.width + 16f;
-                newBtn.GetComponent<RectTransform>().anchoredPosition = last.anchoredPosition + new Vector2(pitch2, 0);
+                newBtn.GetComponent<RectTransform>().anchoredPosition = last.anchoredPosition + new Vector2(step, 0);
             }
 
             TMP_Text label = newBtn.GetComponentInChildren<TMP_Text>(true);
@@ -185,8 +185,8 @@ namespace WKMapLoader
 
             // The click listener is added only when the group's non-public "group" field exists
             // and is set. Otherwise no listener is added here.
-            FieldInfo gf = typeof(UI_TabGroup).GetField("group", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (gf != null && gf.GetValue(group) != null)
+            FieldInfo groupField = typeof(UI_TabGroup).GetField("group", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (groupField != null && groupField.GetValue(group) != null)
                 cloneButton.onClick.AddListener(() => group.SelectTab(TabName));
 
             // The page stays hidden until its tab is selected.

@@ -27,12 +27,12 @@ namespace WKMapLoader
             var exact = pool.FirstOrDefault(p => p.name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (exact != null) return exact;
 
-            var n = name.ToLowerInvariant();
+            var lower = name.ToLowerInvariant();
             // Each word split on '_', '-' or a space must appear in the name. For example, "small
             // crate" matches "Crate_Small". The shortest match wins, and ties keep pool order.
-            var words = n.Split(new[] { '_', '-', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var words = lower.Split(new[] { '_', '-', ' ' }, StringSplitOptions.RemoveEmptyEntries);
             return pool.Where(p => words.All(w => p.name.ToLowerInvariant().Contains(w)))
-                       .Where(p => n.Contains("explo") || !p.name.ToLowerInvariant().Contains("explo"))
+                       .Where(p => lower.Contains("explo") || !p.name.ToLowerInvariant().Contains("explo"))
                        .OrderBy(p => p.name.Length)
                        .FirstOrDefault();
         }

@@ -22,7 +22,7 @@ namespace WKMapLoader
             float? ambient = MapSession.MapAmbient;                              // from the map's 'ambient:' (unset keeps the level's light untouched)
             if (ambient.HasValue && !FXManager.fullBright)                       // not while full-bright is on
             {
-                float a = ambient.GetValueOrDefault();
+                float a = ambient.Value;
                 // Writing after the game's own pass means the light is added to this frame's value
                 // and never builds up across frames.
                 if (MapSession.AmbientAsBright)                                  // whole-image lift

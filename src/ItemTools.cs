@@ -36,15 +36,15 @@ namespace WKMapLoader
             if (exact != null) return exact;
 
             // не substring всего имени, а все слова имени; «return» и «explo» — только если спрошены
-            var n = name.ToLowerInvariant();
-            var words = n.Split(new[] { '_', '-', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var lower = name.ToLowerInvariant();
+            var words = lower.Split(new[] { '_', '-', ' ' }, StringSplitOptions.RemoveEmptyEntries);
             // Each query word must appear in the name. For example, "flare gun" needs both "flare"
             // and "gun", and the shortest such name wins. Names with "return" or "explo" are
             // skipped unless the query has them too. An empty or separator-only query matches
             // every prefab.
             return items.Where(p => words.All(w => p.name.ToLowerInvariant().Contains(w)))
-                        .Where(p => n.Contains("return") || !p.name.ToLowerInvariant().Contains("return"))
-                        .Where(p => n.Contains("explo")  || !p.name.ToLowerInvariant().Contains("explo"))
+                        .Where(p => lower.Contains("return") || !p.name.ToLowerInvariant().Contains("return"))
+                        .Where(p => lower.Contains("explo")  || !p.name.ToLowerInvariant().Contains("explo"))
                         .OrderBy(p => p.name.Length).FirstOrDefault();
         }
 
@@ -147,7 +147,7 @@ namespace WKMapLoader
             // word, even if the trinket does not grant it. ToList collects the matches before any
             // RemovePerk runs.
             foreach (var p in player.perks.Where(k => k != null
-                && (k.id + " " + k.title + " " + ((UnityEngine.Object)k).name).ToLowerInvariant().Let(
+                && (k.id + " " + k.title + " " + k.name).ToLowerInvariant().Let(
                     s => perkWords.Any(s.Contains))).ToList())
             {
                 Plugin.Log.LogInfo($"Trinket OFF: removing perk {p.id}");
@@ -160,7 +160,7 @@ namespace WKMapLoader
             var prefabs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var item in trinket.itemsToGrant.Where(i => i != null))
                 foreach (var label in new[] { item.itemData?.prefabName, item.name,
-                                              ((UnityEngine.Object)item.gameObject).name })
+                                              item.gameObject.name })
                 {
                     if (string.IsNullOrEmpty(label)) continue;
                     prefabs.Add(label);
@@ -187,7 +187,7 @@ namespace WKMapLoader
             // Returns null when perkAssets is null. The '|' separators vanish in Squash, so
             // matching works as in FindTrinket.
             return perks?.FirstOrDefault(k =>
-                k != null && Squash(k.id + "|" + k.title + "|" + ((UnityEngine.Object)k).name).Contains(w));
+                k != null && Squash(k.id + "|" + k.title + "|" + k.name).Contains(w));
         }
 
         /// <summary>
@@ -230,13 +230,13 @@ namespace WKMapLoader
         }
 
         /// <summary>Первый префаб с «flare» в имени, который стреляет снарядом: снаряд, скорость (не меньше 10) и данные предмета.</summary>
-        public static (UnityEngine.GameObject? projectile, float speed, Item? source) FindFlareGun()
+        public static (GameObject? projectile, float speed, Item? source) FindFlareGun()
         {
             foreach (var g in ItemPrefabs().Where(g => g.name.ToLowerInvariant().Contains("flare")))
             {
-                var iv = g.GetComponent<Item_Object>()?.itemData;
-                if (iv?.handItemAsset is HandItem_Shoot h && h.projectile != null)
-                    return (h.projectile, Mathf.Max(h.shootSpeed, 10f), iv);
+                var data = g.GetComponent<Item_Object>()?.itemData;
+                if (data?.handItemAsset is HandItem_Shoot h && h.projectile != null)
+                    return (h.projectile, Mathf.Max(h.shootSpeed, 10f), data);
             }
             return (null, 0f, null);
         }

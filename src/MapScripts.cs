@@ -17,23 +17,23 @@ namespace WKMapLoader
             // its own tags.
             if (go.GetComponent<ObjectTagger>() == null) go.AddComponent<ObjectTagger>().AddTag("Button");
             // An existing CL_Button is reused, so calling Make twice adds no second one.
-            CL_Button switcher = go.GetComponent<CL_Button>() ?? go.AddComponent<CL_Button>();
-            switcher.pressCooldown = 0.25f;
+            CL_Button button = go.GetComponent<CL_Button>() ?? go.AddComponent<CL_Button>();
+            button.pressCooldown = 0.25f;
             SolidCore(go, solidLayer);
         }
 
         // A solid copy of the button's mesh collider, scaled just under its face.
         public static void SolidCore(GameObject go, int solidLayer)
         {
-            MeshCollider tag = go.GetComponent<MeshCollider>();
+            MeshCollider mc = go.GetComponent<MeshCollider>();
             // Without a mesh nothing is added. The "solid_core" child check means repeated calls
             // add only one core.
-            if (tag == null || tag.sharedMesh == null || go.transform.Find("solid_core") != null) return;
+            if (mc == null || mc.sharedMesh == null || go.transform.Find("solid_core") != null) return;
             GameObject core = new GameObject("solid_core") { layer = solidLayer };
             core.transform.SetParent(go.transform, false);
             // The copy is shrunk by 4% about the button's origin.
             core.transform.localScale = Vector3.one * 0.96f;
-            core.AddComponent<MeshCollider>().sharedMesh = tag.sharedMesh;
+            core.AddComponent<MeshCollider>().sharedMesh = mc.sharedMesh;
         }
     }
 
@@ -65,11 +65,11 @@ namespace WKMapLoader
         /// </summary>
         Bounds WorldBounds()
         {
-            List<Renderer> boxes = GetComponentsInChildren<Renderer>().Where(x => x.enabled && x is MeshRenderer).ToList();
-            if (boxes.Count > 0)
+            List<Renderer> meshes = GetComponentsInChildren<Renderer>().Where(x => x.enabled && x is MeshRenderer).ToList();
+            if (meshes.Count > 0)
             {
-                Bounds b = boxes[0].bounds;
-                foreach (Renderer box in boxes.Skip(1)) b.Encapsulate(box.bounds);
+                Bounds b = meshes[0].bounds;
+                foreach (Renderer m in meshes.Skip(1)) b.Encapsulate(m.bounds);
                 return b;
             }
             Collider col = GetComponentInChildren<Collider>();
@@ -176,8 +176,7 @@ namespace WKMapLoader
             // The extra 0.02 puts each text just outside the surface rather than on it.
             float halfThin = (alongZ ? size.x : size.z) / 2f + 0.02f;
             float longSide = alongZ ? size.z : size.x;
-            int[] faces = new int[] { 1, -1 };
-            foreach (float f in faces)
+            foreach (float f in new[] { 1f, -1f })
             {
                 GameObject go = new GameObject("sign_text");
                 go.transform.SetParent(transform, false);
@@ -363,7 +362,7 @@ namespace WKMapLoader
 
             // A player already more than 0.5 below the spawn is put back onto it.
             if (player != null && player.transform.position.y < spawn.y - 0.5f)
-                ((GameEntity)player).Teleport(spawn, level.spawnPosition.rotation, false);
+                player.Teleport(spawn, level.spawnPosition.rotation, false);
         }
     }
 
@@ -434,7 +433,7 @@ namespace WKMapLoader
         private static void Event(UnityEventBase ev, System.Func<Object, Object> swap)
         {
             // If the private field is not found, the event is left unchanged.
-            object calls = UnityEvents?.GetValue(ev);
+            object calls = PersistentCallsField?.GetValue(ev);
             if (calls == null) return;
             System.Collections.IList list = calls.GetType().GetField("m_Calls", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(calls) as System.Collections.IList;
             if (list == null) return;
@@ -456,15 +455,15 @@ namespace WKMapLoader
                 }
             }
             // Re-wired calls need the event's call cache rebuilt.
-            if (wired) UnityEventsDirty?.Invoke(ev, null);
+            if (wired) DirtyPersistentCallsMethod?.Invoke(ev, null);
         }
 
         /// <summary>
         /// Field lists are cached per type and never cleared.
         /// </summary>
         private static readonly Dictionary<System.Type, FieldInfo[]> fields = new Dictionary<System.Type, FieldInfo[]>();
-        private static readonly FieldInfo UnityEvents = typeof(UnityEventBase).GetField("m_PersistentCalls", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly MethodInfo UnityEventsDirty = typeof(UnityEventBase).GetMethod("DirtyPersistentCalls", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo PersistentCallsField = typeof(UnityEventBase).GetField("m_PersistentCalls", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly MethodInfo DirtyPersistentCallsMethod = typeof(UnityEventBase).GetMethod("DirtyPersistentCalls", BindingFlags.Instance | BindingFlags.NonPublic);
 
         private static FieldInfo[] Fields(System.Type t)
         {

@@ -141,7 +141,7 @@ namespace WKMapLoader
         {
             // A name already bound is ignored, so binding twice neither duplicates the entry nor
             // gives items twice.
-            if (Bound.Any(x => x.Item1.Equals(name, System.StringComparison.OrdinalIgnoreCase))) return;
+            if (Bound.Any(x => x.Item1.Equals(name, StringComparison.OrdinalIgnoreCase))) return;
             Bound.Add((name, count));
             // The item is still kept as bound when giving fails; only the title depends on
             // success.
@@ -150,7 +150,7 @@ namespace WKMapLoader
 
         public static void Unbind(string name)
         {
-            if (Bound.RemoveAll(x => x.Item1.Equals(name, System.StringComparison.OrdinalIgnoreCase)) > 0)
+            if (Bound.RemoveAll(x => x.Item1.Equals(name, StringComparison.OrdinalIgnoreCase)) > 0)
                 ItemTools.Take(name);
         }
 
@@ -243,10 +243,10 @@ namespace WKMapLoader
             }
         }
 
-        private static System.Collections.IEnumerator Fireworks()
+        private static IEnumerator Fireworks()
         {
             var flare = ItemTools.FindFlareGun();
-            if (flare.Item1 == null)
+            if (flare.projectile == null)
             {
                 Plugin.Log.LogWarning("Flare projectile not found - no fireworks.");
                 // Cleared a frame later, once Win has stored this coroutine, so a later Win may try
@@ -269,7 +269,7 @@ namespace WKMapLoader
                     CL_GameManager.gMan.Win();
                     yield break;
                 }
-                FireFlare(flare.Item1, flare.Item2, flare.Item3, p);
+                FireFlare(flare.projectile, flare.speed, flare.source, p);
                 // About 14 flares a second for the 10 seconds before the win screen.
                 yield return new WaitForSeconds(0.07f);
             }

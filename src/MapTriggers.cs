@@ -74,7 +74,7 @@ namespace WKMapLoader
       foreach (Collider col in GetComponents<Collider>())
       {
         // Unity requires a convex MeshCollider to be a trigger, so convex is set before isTrigger.
-        if (col is MeshCollider mesh) mesh.convex = true; // a trigger must be convex
+        if (col is MeshCollider mc) mc.convex = true; // a trigger must be convex
         col.isTrigger = true;
       }
     }

@@ -12,7 +12,7 @@ namespace WKMapLoader
         public static MapData Read(string path)
         {
             var data = new MapData { Legacy = true };
-            var verts = new List<UnityEngine.Vector3>();
+            var verts = new List<Vector3>();
             var parts = new List<(string Name, List<int[]> Faces, List<string> Mats)>();
             (string Name, List<int[]> Faces, List<string> Mats) cur = default;
             string mat = "";
@@ -38,7 +38,7 @@ namespace WKMapLoader
                     // Negating X converts OBJ's right-handed axes to Unity's left-handed ones. It
                     // also flips winding, which the triangle order in both mesh builders reverses
                     // again.
-                    case "v": verts.Add(new UnityEngine.Vector3(-F(p[1]), F(p[2]), F(p[3]))); break;
+                    case "v": verts.Add(new Vector3(-F(p[1]), F(p[2]), F(p[3]))); break;
                     case "o": case "g":
                         var name = p.Length > 1 ? t.Substring(p[0].Length).Trim() : "unnamed";
                         // объект без полигонов не плодится: новое имя переходит к нему
@@ -94,7 +94,7 @@ namespace WKMapLoader
             return data;
         }
 
-        static void ReadMtl(string path, Dictionary<string, UnityEngine.Color> colors)
+        static void ReadMtl(string path, Dictionary<string, Color> colors)
         {
             string? cur = null;
             foreach (var line in File.ReadLines(path))
@@ -105,22 +105,22 @@ namespace WKMapLoader
                 // Later Kd lines overwrite earlier ones. A Kd before any newmtl is ignored.
                 if (p[0] == "newmtl") cur = t.Substring(6).Trim();
                 else if (p[0] == "Kd" && cur != null && p.Length >= 4)
-                    colors[cur] = new UnityEngine.Color(F(p[1]), F(p[2]), F(p[3]));
+                    colors[cur] = new Color(F(p[1]), F(p[2]), F(p[3]));
             }
         }
 
         /// <summary>Unity-меш части: треугольники сгруппированы по материалу в сабмеши, UV — проекция.</summary>
-        public static UnityEngine.Mesh BuildMesh(MapPart obj, UnityEngine.Vector3 offset, float uvScale, out List<string> matNames)
+        public static Mesh BuildMesh(MapPart part, Vector3 offset, float uvScale, out List<string> matNames)
         {
-            var verts = new List<UnityEngine.Vector3>();
-            var uvs = new List<UnityEngine.Vector2>();
+            var verts = new List<Vector3>();
+            var uvs = new List<Vector2>();
             matNames = new List<string>();
             var subTris = new List<List<int>>();
 
-            for (int f = 0; f < obj.Faces.Count; f++)
+            for (int f = 0; f < part.Faces.Count; f++)
             {
-                var poly = obj.Faces[f];
-                var mat = obj.FaceMats[f];
+                var poly = part.Faces[f];
+                var mat = part.FaceMats[f];
                 // Each distinct material becomes one submesh, in first-seen order, so matNames[i]
                 // names submesh i.
                 int sub = matNames.IndexOf(mat);
@@ -130,17 +130,17 @@ namespace WKMapLoader
                 // order undoes the winding flip caused by mirroring X.
                 for (int i = 1; i < poly.Length - 1; i++)
                 {
-                    UnityEngine.Vector3 a = obj.Verts[poly[0]] - offset, b = obj.Verts[poly[i + 1]] - offset,
-                           c = obj.Verts[poly[i]] - offset;
-                    var nrm = UnityEngine.Vector3.Cross(b - a, c - a);
+                    Vector3 a = part.Verts[poly[0]] - offset, b = part.Verts[poly[i + 1]] - offset,
+                           c = part.Verts[poly[i]] - offset;
+                    var nrm = Vector3.Cross(b - a, c - a);
                     float ax = Mathf.Abs(nrm.x), ay = Mathf.Abs(nrm.y), az = Mathf.Abs(nrm.z);
                     foreach (var v0 in new[] { a, b, c })
                     {
                         // UVs use world position, so textures line up across parts whatever the
                         // offset. For example, a normal of (0,1,0) projects onto (x,z).
                         var v = v0 + offset; // проекция по осям мира, масштаб текстуры — по-метрово
-                        UnityEngine.Vector2 uv = ax >= ay && ax >= az ? new UnityEngine.Vector2(v.z, v.y) :
-                                                 ay >= az ? new UnityEngine.Vector2(v.x, v.z) : new UnityEngine.Vector2(v.x, v.y);
+                        Vector2 uv = ax >= ay && ax >= az ? new Vector2(v.z, v.y) :
+                                     ay >= az ? new Vector2(v.x, v.z) : new Vector2(v.x, v.y);
                         // Vertices are not shared, so each triangle keeps its own UVs, and
                         // RecalculateNormals yields flat faces.
                         tris.Add(verts.Count); verts.Add(v0); uvs.Add(uv * uvScale);
@@ -149,7 +149,7 @@ namespace WKMapLoader
             }
 
             // Unshared vertices can pass 65535, so 32-bit indices are used.
-            var mesh = new UnityEngine.Mesh { name = obj.Name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
+            var mesh = new Mesh { name = part.Name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
             mesh.SetVertices(verts); mesh.SetUVs(0, uvs); mesh.subMeshCount = subTris.Count;
             for (int s = 0; s < subTris.Count; s++) mesh.SetTriangles(subTris[s], s);
             mesh.RecalculateNormals(); mesh.RecalculateBounds();
@@ -160,17 +160,17 @@ namespace WKMapLoader
         /// Меш стенок по краю: вершины полигонов «склеиваются» по координатам, рёбра, встречающиеся
         /// по одному разу, — периметр; каждое такое ребро даёт вертикальную стенку высотой height.
         /// </summary>
-        public static UnityEngine.Mesh? BuildLedgeMesh(MapPart obj, UnityEngine.Vector3 offset,
-            UnityEngine.Vector3 worldUp, float maxUpAngle, float height)
+        public static Mesh? BuildLedgeMesh(MapPart part, Vector3 offset,
+            Vector3 worldUp, float maxUpAngle, float height)
         {
-            var keyOf = new Dictionary<UnityEngine.Vector3Int, int>();
-            var welded = new List<UnityEngine.Vector3>();
+            var keyOf = new Dictionary<Vector3Int, int>();
+            var welded = new List<Vector3>();
             int Weld(int v)
             {
-                var w = obj.Verts[v];
+                var w = part.Verts[v];
                 // Positions are rounded to a 1/1000 grid. For example, 1.0001 and 1.0004 both key
                 // to 1000 and weld together.
-                var k = new UnityEngine.Vector3Int(Mathf.RoundToInt(w.x * 1000), Mathf.RoundToInt(w.y * 1000), Mathf.RoundToInt(w.z * 1000));
+                var k = new Vector3Int(Mathf.RoundToInt(w.x * 1000), Mathf.RoundToInt(w.y * 1000), Mathf.RoundToInt(w.z * 1000));
                 if (!keyOf.TryGetValue(k, out var i)) { i = welded.Count; keyOf[k] = i; welded.Add(w); }
                 return i;
             }
@@ -184,18 +184,18 @@ namespace WKMapLoader
                 edgeCount.TryGetValue(key, out var n);
                 edgeCount[key] = n + 1;
             }
-            foreach (var poly in obj.Faces)
+            foreach (var poly in part.Faces)
                 for (int i = 1; i < poly.Length - 1; i++)
                 {
                     int a = Weld(poly[0]), b = Weld(poly[i + 1]), c = Weld(poly[i]);
-                    var nrm = UnityEngine.Vector3.Cross(welded[b] - welded[a], welded[c] - welded[a]);
+                    var nrm = Vector3.Cross(welded[b] - welded[a], welded[c] - welded[a]);
                     // Near-zero-area triangles and those tilted more than maxUpAngle from worldUp
                     // add no edges.
-                    if (nrm.sqrMagnitude < 1e-12f || UnityEngine.Vector3.Angle(nrm, worldUp) > maxUpAngle) continue;
+                    if (nrm.sqrMagnitude < 1e-12f || Vector3.Angle(nrm, worldUp) > maxUpAngle) continue;
                     AddEdge(a, b); AddEdge(b, c); AddEdge(c, a);
                 }
 
-            var verts = new List<UnityEngine.Vector3>();
+            var verts = new List<Vector3>();
             var tris = new List<int>();
             foreach (var kv in edgeCount)
                 if (kv.Value == 1)
@@ -209,7 +209,7 @@ namespace WKMapLoader
                 }
             // Returns null when the part has no open edge.
             if (verts.Count == 0) return null;
-            var mesh = new UnityEngine.Mesh { name = obj.Name + "_ledge", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
+            var mesh = new Mesh { name = part.Name + "_ledge", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
             mesh.SetVertices(verts); mesh.SetTriangles(tris, 0); mesh.RecalculateBounds();
             return mesh;
         }

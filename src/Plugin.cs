@@ -210,9 +210,9 @@ namespace WKMapLoader
             var dirs = new List<string> { mapsDir };
             try
             {
-                dirs.AddRange(Directory.GetDirectories(BepInEx.Paths.PluginPath, "maps", SearchOption.AllDirectories)
+                dirs.AddRange(Directory.GetDirectories(Paths.PluginPath, "maps", SearchOption.AllDirectories)
                     .Where(d => !string.Equals(Path.GetFullPath(d), Path.GetFullPath(mapsDir), StringComparison.OrdinalIgnoreCase)));
-                dirs.AddRange(Directory.GetDirectories(BepInEx.Paths.PluginPath));
+                dirs.AddRange(Directory.GetDirectories(Paths.PluginPath));
             }
             catch (Exception e) { Log.LogWarning("Map folder scan failed: " + e.Message); }
 
@@ -509,11 +509,11 @@ namespace WKMapLoader
                 var pointTag = Find(part, "point");
                 if (pointTag != null)
                 {
-                    var m = new GameObject(part.Name);
-                    m.transform.SetParent(root, false);
-                    m.transform.localPosition = pos;
-                    m.transform.localRotation = part.Rotation;
-                    m.AddComponent<MapPoint>().id = Tags.Args(pointTag)[0];
+                    var point = new GameObject(part.Name);
+                    point.transform.SetParent(root, false);
+                    point.transform.localPosition = pos;
+                    point.transform.localRotation = part.Rotation;
+                    point.AddComponent<MapPoint>().id = Tags.Args(pointTag)[0];
                     continue;
                 }
 
@@ -586,12 +586,12 @@ namespace WKMapLoader
 
                 if (isMesh)
                 {
-                    var sign = Find(part, "sign");
-                    if (sign != null)
+                    var signTag = Find(part, "sign");
+                    if (signTag != null)
                     {
-                        var s = go.AddComponent<MapSign>();
-                        s.text = Tags.Text(Tags.Rest(sign));
-                        s.size = part.LocalBounds().size;
+                        var sign = go.AddComponent<MapSign>();
+                        sign.text = Tags.Text(Tags.Rest(signTag));
+                        sign.size = part.LocalBounds().size;
                     }
                 }
 
@@ -932,8 +932,8 @@ namespace WKMapLoader
         }
 
         // "<value>" or "<value> <bright|light>" from the tag / console / MapApi.
-        internal static float? Ambient(string[] a)
-            => a.Length > 0 && float.TryParse(a[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var f) && f > 0 ? (float?)f : null;
+        internal static float? Ambient(string[] args)
+            => args.Length > 0 && float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var f) && f > 0 ? (float?)f : null;
 
         private static void AddLight(Transform root, MapPart part, Vector3 at, string tag, Dictionary<string, Color> matColors)
         {
@@ -1137,7 +1137,7 @@ namespace WKMapLoader
                 var t = f.FieldType;
                 // Only generic IList types with a parameterless constructor; arrays and interfaces
                 // stay null.
-                if (!t.IsGenericType || !typeof(System.Collections.IList).IsAssignableFrom(t)) continue;
+                if (!t.IsGenericType || !typeof(IList).IsAssignableFrom(t)) continue;
                 if (t.GetConstructor(Type.EmptyTypes) != null) f.SetValue(target, Activator.CreateInstance(t));
             }
         }

@@ -269,18 +269,18 @@ internal static class Prefabs
                     continue;
                 }
                 // as it sits in the level, so it faces the same way relative to the piece
-                var c = UnityEngine.Object.Instantiate(r.gameObject, go.transform);
-                c.name = r.name;
+                var copy = UnityEngine.Object.Instantiate(r.gameObject, go.transform);
+                copy.name = r.name;
                 // The copy stands in for src, so a part's pose relative to src becomes its local
                 // pose under the copy.
-                c.transform.localPosition = src.InverseTransformPoint(r.position);
-                c.transform.localRotation = Quaternion.Inverse(src.rotation) * r.rotation;
-                var a = src.lossyScale; var b = r.lossyScale;
+                copy.transform.localPosition = src.InverseTransformPoint(r.position);
+                copy.transform.localRotation = Quaternion.Inverse(src.rotation) * r.rotation;
+                var srcScale = src.lossyScale; var partScale = r.lossyScale;
                 // For example, src at scale 2 and the part at scale 1 give a local scale of 0.5.
-                c.transform.localScale = new Vector3(b.x / a.x, b.y / a.y, b.z / a.z);
-                Pair(r, c.transform, pairs);
-                done.Add(c);
-                wave.Add(c);
+                copy.transform.localScale = new Vector3(partScale.x / srcScale.x, partScale.y / srcScale.y, partScale.z / srcScale.z);
+                Pair(r, copy.transform, pairs);
+                done.Add(copy);
+                wave.Add(copy);
             }
         }
         if (skipped.Count > 0)

@@ -152,8 +152,8 @@ namespace WKMapLoader
                 scale = bestFlatJump / best[0].max;
                 for (int n = 0; n < best.Count; n++)
                 {
-                    (float m, float mn, float lat, float a, float at, float ai) = best[n];
-                    best[n] = (m * scale, mn * scale, lat * scale, a, at, ai);
+                    (float max, float min, float lat, float ang, float at, float air) = best[n];
+                    best[n] = (max * scale, min * scale, lat * scale, ang, at, air);
                 }
                 Plugin.Say($"Calibrated to your real sprint jump ({bestFlatJump:0.0} m): distances x{scale:0.00}.");
             }
@@ -310,13 +310,13 @@ namespace WKMapLoader
                 obj.AppendLine($"usemtl {mat}");
                 for (int k = 0; k < seg; k++)
                 {
-                    float A = k * Mathf.PI * 2f / seg;
-                    obj.AppendLine(Vert(cx + Mathf.Cos(A) * rx, y0, cz + Mathf.Sin(A) * rz));
+                    float angle = k * Mathf.PI * 2f / seg;
+                    obj.AppendLine(Vert(cx + Mathf.Cos(angle) * rx, y0, cz + Mathf.Sin(angle) * rz));
                 }
                 for (int k = 0; k < seg; k++)
                 {
-                    float A = k * Mathf.PI * 2f / seg;
-                    obj.AppendLine(Vert(cx + Mathf.Cos(A) * rx, y0 + h, cz + Mathf.Sin(A) * rz));
+                    float angle = k * Mathf.PI * 2f / seg;
+                    obj.AppendLine(Vert(cx + Mathf.Cos(angle) * rx, y0 + h, cz + Mathf.Sin(angle) * rz));
                 }
                 obj.AppendLine(Vert(cx, y0, cz));
                 obj.AppendLine(Vert(cx, y0 + h, cz));
@@ -340,15 +340,15 @@ namespace WKMapLoader
                 // Later platforms are at least 5 m long.
                 float len = n == 0 ? 8f : Mathf.Max(5f, best[n].max - gaps[n - 1] + 2.5f);
                 // Wide enough for the sideways drift of the jump that leaves it.
-                float nw = Mathf.Max(6f, 2f * best[Mathf.Min(n + 1, best.Count - 1)].lat + 3f);
+                float width = Mathf.Max(6f, 2f * best[Mathf.Min(n + 1, best.Count - 1)].lat + 3f);
                 // Max(1, ...) keeps a single-platform course from dividing by zero.
                 float hue = (float)n / Mathf.Max(1, platforms - 1);
                 Color c = Color.HSVToRGB(Mathf.Lerp(0.08f, 0.55f, hue), 0.55f, 0.75f);
                 string mat = "platform_" + (n + 1);  // one material per platform, along a hue ramp
                 mtl.AppendLine($"newmtl {mat}\nKd {c.r.ToString("0.###", ic)} {c.g.ToString("0.###", ic)} {c.b.ToString("0.###", ic)}\n");
                 float end = start + len;
-                Box("platform_" + (n + 1), mat, -nw / 2f, -1f, start, nw / 2f, 0f, end);
-                float px = -nw / 2f + 1f, pz = start + 1.2f;
+                Box("platform_" + (n + 1), mat, -width / 2f, -1f, start, width / 2f, 0f, end);
+                float px = -width / 2f + 1f, pz = start + 1.2f;
                 if (n < platforms - 1)   // no checkpoint on the last platform: the exit ends the course
                     Box("smooth_post_" + (n + 1), "post", px - 0.12f, 0f, pz - 0.12f, px + 0.12f, 1f, pz + 0.12f);
                 if (n < platforms - 1)

@@ -23,7 +23,7 @@ namespace WKMapLoader
         {
             public Group group;
             public int min, max;
-            public Spec(Group g, int a, int b) { group = g; min = a; max = b; }
+            public Spec(Group group, int min, int max) { this.group = group; this.min = min; this.max = max; }
         }
 
         /// <summary>
@@ -232,7 +232,7 @@ namespace WKMapLoader
                 // "checkpoint_3_pistol" gives "giveitem pistol 3". A name that doesn't fit, like
                 // "checkpoint", gives 1 rebar.
                 var ck = Regex.Match(lower, @"^checkpoint[ _-]?(\d+)(?:[ _-]([a-z][\w-]*?))?$");
-                int n = ck.Success ? int.Parse(ck.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 1;
+                int n = ck.Success ? int.Parse(ck.Groups[1].Value, CultureInfo.InvariantCulture) : 1;
                 string item = ck.Success && ck.Groups[2].Success ? ck.Groups[2].Value : "rebar";
                 tags.AddRange(new[] { "button", "clear", $"giveitem {item} {n}", "legacystart" });
             }

@@ -21,7 +21,7 @@ namespace WKMapLoader
             public string version;       // loader version that introduced the rename
             public string from, to;      // tag word; no match when the tag takes fewer than min or more than max values
             public int min, max;
-            public Rename(string v, string f, string t, int a, int b) { version = v; from = f; to = t; min = a; max = b; }
+            public Rename(string version, string from, string to, int min, int max) { this.version = version; this.from = from; this.to = to; this.min = min; this.max = max; }
         }
 
         /// <summary>
@@ -59,8 +59,7 @@ namespace WKMapLoader
             {
                 if (word != r.from || values < r.min || values > r.max)
                     continue;
-                word = r.to;
-                return m.Groups[1].Value + word + m.Groups[3].Value;
+                return m.Groups[1].Value + r.to + m.Groups[3].Value;
             }
             return part;
         }
@@ -78,7 +77,7 @@ namespace WKMapLoader
             var found = new List<(string, string)>();
             try
             {
-                string json = ReadJson(path, out byte[][] chunks);
+                string json = ReadJson(path, out _);
                 RenameNames(json, found);
             }
             catch (Exception e) { Plugin.Log.LogWarning($"Update scan of {Path.GetFileName(path)} failed: {e.Message}"); }
@@ -89,9 +88,8 @@ namespace WKMapLoader
         // map's .txt gains a 'loader: <Current>' line
         public static int UpdateFile(string path)
         {
-            byte[][] chunks;
             // Unlike Scan, read and write errors reach the caller.
-            string json = ReadJson(path, out chunks);
+            string json = ReadJson(path, out byte[][] chunks);
             var found = new List<(string, string)>();
             string updated = RenameNames(json, found);
             // With nothing renamed, no file, backup or .txt is touched.
@@ -184,7 +182,7 @@ namespace WKMapLoader
         {
             byte[] jsonBytes = Encoding.UTF8.GetBytes(json);
             // glTF pads the JSON chunk to 4 bytes with spaces: 13 bytes need 3, 16 need none.
-            int padded = (4 - jsonBytes.Length % 4) % 4;
+            int padding = (4 - jsonBytes.Length % 4) % 4;
             using (var ms = new MemoryStream())
             using (var w = new BinaryWriter(ms))
             {
@@ -197,10 +195,10 @@ namespace WKMapLoader
                     bool isJson = BitConverter.ToUInt32(ch, 4) == 0x4E4F534A;
                     if (isJson)
                     {
-                        w.Write(jsonBytes.Length + padded);
+                        w.Write(jsonBytes.Length + padding);
                         w.Write(0x4E4F534Au);
                         w.Write(jsonBytes);
-                        for (int i = 0; i < padded; i++)
+                        for (int i = 0; i < padding; i++)
                             w.Write((byte)0x20);
                     }
                     else

@@ -177,11 +177,11 @@ namespace WKMapLoader
             var mine = b.purchase?.purchaseSprite;
             // One vanilla purchase picture serves as the size every custom one is held to.
             var theirs = Vanilla().Values.Select(p => p.purchaseSprite).Where(x => x != null).FirstOrDefault();
-            float m = mine != null ? Mathf.Max(mine.bounds.size.x, mine.bounds.size.y) : 0, t = theirs != null ? Mathf.Max(theirs.bounds.size.x, theirs.bounds.size.y) : 0;
+            float mineSide = mine != null ? Mathf.Max(mine.bounds.size.x, mine.bounds.size.y) : 0, theirSide = theirs != null ? Mathf.Max(theirs.bounds.size.x, theirs.bounds.size.y) : 0;
             // Pictures only shrink, by the ratio of their longest sides. A vanilla side of 0.5 and
             // a custom side of 2 give a quarter of the drawn size. Without a vanilla picture,
             // nothing is resized.
-            b.sprite.transform.localScale = b.purchase != null && custom.Contains(b.purchase) && m > t && t > 0 ? drawn * (t / m) : drawn;
+            b.sprite.transform.localScale = b.purchase != null && custom.Contains(b.purchase) && mineSide > theirSide && theirSide > 0 ? drawn * (theirSide / mineSide) : drawn;
         }
 
         // "Item_Artifact_Sabre_Swap" -> "Sabre Swap".
@@ -191,13 +191,13 @@ namespace WKMapLoader
         }
 
         // The purchase for "name" or "name: price", added to the machine's list if it isn't there yet.
-        static ENV_VendingMachine.Purchase PurchaseFor(ENV_VendingMachine v, string entry)
+        static ENV_VendingMachine.Purchase PurchaseFor(ENV_VendingMachine machine, string entry)
         {
             string name = entry; int price = -1;   // -1: the price a machine already asks for it, or 3
             // The last colon counts. "Rope: 5" is Rope at 5, "Rope: -2" is Rope at 0, and "Rope:
             // x" keeps the whole entry as the name.
-            int colon = entry.LastIndexOf(':'); int n;
-            if (colon > 0 && int.TryParse(entry.Substring(colon + 1).Trim(), out n)) { name = entry.Substring(0, colon).Trim(); price = Mathf.Max(0, n); }
+            int colon = entry.LastIndexOf(':');
+            if (colon > 0 && int.TryParse(entry.Substring(colon + 1).Trim(), out int n)) { name = entry.Substring(0, colon).Trim(); price = Mathf.Max(0, n); }
 
             if (name.Equals("none", StringComparison.OrdinalIgnoreCase)) return None;   // a priceless, pictureless button the player can't buy
 
@@ -206,7 +206,7 @@ namespace WKMapLoader
             if (io == null) { Plugin.Say("itemstock: no item called '" + name + "'."); return null; }
 
             // This machine's own listing for the item comes before any other machine's.
-            var found = v.purchaseList.FirstOrDefault(p => p != null && p.itemObject != null && p.itemObject.name == prefab.name);
+            var found = machine.purchaseList.FirstOrDefault(p => p != null && p.itemObject != null && p.itemObject.name == prefab.name);
             if (found == null) Vanilla().TryGetValue(prefab.name, out found);   // one another machine stocks, with its price
             var made = new ENV_VendingMachine.Purchase
             {
@@ -219,7 +219,7 @@ namespace WKMapLoader
                 chance = 1f,
                 spawnSettings = new SpawnTable.SpawnSettings(), requiredItemTag = ""
             };
-            if (!v.purchaseList.Any(x => x.name == made.name)) v.purchaseList.Add(made);   // may already be listed under its own name
+            if (!machine.purchaseList.Any(x => x.name == made.name)) machine.purchaseList.Add(made);   // may already be listed under its own name
             // Items that come from no machine count as custom, so their pictures get fitted.
             if (found == null) custom.Add(made);          // no machine sells it: its picture gets fitted
             return made;
