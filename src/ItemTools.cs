@@ -7,8 +7,8 @@ using UnityEngine;
 namespace WKMapLoader
 {
     /// <summary>
-    /// Дать, спрятать и выбросить вещь/навык по имени. Предметы клонируются из базы
-    /// префабов CL_AssetManager.
+    /// Gives, takes and drops items and trinkets by name. Items are cloned from the
+    /// CL_AssetManager prefab database.
     /// </summary>
     static class ItemTools
     {
@@ -28,14 +28,14 @@ namespace WKMapLoader
             CL_AssetManager.GetFullCombinedAssetDatabase().itemPrefabs
                            .Where(p => p != null).ToList();
 
-        /// <summary>Префаб предмета: точное имя, иначе самое короткое имя, содержащее все слова запроса.</summary>
+        /// <summary>An item prefab: the exact name, else the shortest name holding every word of the query.</summary>
         public static GameObject? FindItemPrefab(string name)
         {
             var items = ItemPrefabs();
             var exact = items.FirstOrDefault(p => p.name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (exact != null) return exact;
 
-            // не substring всего имени, а все слова имени; «return» и «explo» — только если спрошены
+            // not a substring of the whole name but each of its words; "return" and "explo" only when asked for
             var lower = name.ToLowerInvariant();
             var words = lower.Split(new[] { '_', '-', ' ' }, StringSplitOptions.RemoveEmptyEntries);
             // Each query word must appear in the name. For example, "flare gun" needs both "flare"
@@ -48,7 +48,7 @@ namespace WKMapLoader
                         .OrderBy(p => p.name.Length).FirstOrDefault();
         }
 
-        /// <summary>Даёт предмет: count клонов из базы префабов; если такого предмета нет — навык-трофей.</summary>
+        /// <summary>Gives an item: count clones from the prefab database; with no such item, a trinket.</summary>
         public static int Give(string itemName, int count)
         {
             var prefab = FindItemPrefab(itemName);
@@ -56,7 +56,7 @@ namespace WKMapLoader
             // Item prefabs take precedence: a trinket is tried only when no prefab with an
             // Item_Object matches.
             if (item == null && FindTrinket(itemName, quiet: true) != null)
-                return EnsureTrinket(itemName) ? 1 : 0;   // не предмет, а навык-трофей
+                return EnsureTrinket(itemName) ? 1 : 0;   // not an item but a trinket
             // A missing Inventory is reported with the same "no item" message.
             if (item == null || Inventory.instance == null)
             {
@@ -73,7 +73,7 @@ namespace WKMapLoader
             return count;
         }
 
-        /// <summary>Полная зачистка рюкзака и экранного инвентаря (приватный ClearInventory игры).</summary>
+        /// <summary>Empties the backpack and the on-screen inventory (the game's private ClearInventory).</summary>
         public static bool ClearInventory()
         {
             if (Inventory.instance == null) return false;
@@ -86,7 +86,7 @@ namespace WKMapLoader
             return true;
         }
 
-        /// <summary>Трансформер или любой другой навык-трофей по слову из имени/ярлыка.</summary>
+        /// <summary>A transformer or any other trinket, by a word of its name or label.</summary>
         public static Trinket? FindTrinket(string word, bool quiet = false)
         {
             var w = Squash(word);
@@ -102,7 +102,7 @@ namespace WKMapLoader
             return hit;
         }
 
-        /// <summary>Выдать навык-трофей: его предметы (если их ещё нет в инвентаре) и его перки.</summary>
+        /// <summary>Grants a trinket: its items (those not yet in the inventory) and its perks.</summary>
         public static bool EnsureTrinket(string word)
         {
             var player = ENT_Player.playerObject;
@@ -119,7 +119,7 @@ namespace WKMapLoader
             return true;
         }
 
-        /// <summary>Имя расходника для фразы: без подчёркиваний, во множественном числе при count != 1.</summary>
+        /// <summary>A consumable's name for a message: no underscores, plural when count != 1.</summary>
         public static string ShortName(string item, int count)
         {
             var id = item.ToLowerInvariant();
@@ -129,7 +129,7 @@ namespace WKMapLoader
             return count == 1 ? name : name + "s";
         }
 
-        /// <summary>Снять навык-трофей: убрать его перки и выданные им предметы из инвентаря.</summary>
+        /// <summary>Removes a trinket: its perks, and the items it gave from the inventory.</summary>
         public static void RemoveTrinket(string word)
         {
             var player = ENT_Player.playerObject;
@@ -179,7 +179,7 @@ namespace WKMapLoader
             Plugin.Log.LogInfo($"Trinket OFF: removed {removed} item(s) matching [{string.Join(", ", prefabs)}]");
         }
 
-        /// <summary>Перк по слову: подстрока id/title/имени объекта, без разделителей и регистра.</summary>
+        /// <summary>A perk by a word: part of its id, title or object name, ignoring separators and case.</summary>
         public static Perk? FindPerk(string word)
         {
             var w = Squash(word);
@@ -197,7 +197,7 @@ namespace WKMapLoader
         internal static string Squash(string s) =>
             new string((s ?? "").ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
 
-        /// <summary>Спрятать вещь из инвентаря игрока: уничтожение штатное (Destroy(true)); иначе снять навык-трофей.</summary>
+        /// <summary>Takes an item out of the player's inventory the game's own way (Destroy(true)); else removes a trinket.</summary>
         public static void Take(string name)
         {
             var prefab = FindItemPrefab(name);
@@ -212,7 +212,7 @@ namespace WKMapLoader
                 RemoveTrinket(name);
         }
 
-        /// <summary>Записка: предмет с HandItem_Note, выброшенный в мир с заданным текстом.</summary>
+        /// <summary>A note: an item with HandItem_Note, dropped into the world with the given text.</summary>
         public static void DropNote(Vector3 pos, string text)
         {
             var prefab = ItemPrefabs().FirstOrDefault(
@@ -229,7 +229,7 @@ namespace WKMapLoader
             Inventory.instance.DropItemIntoWorld(item, pos, false);
         }
 
-        /// <summary>Первый префаб с «flare» в имени, который стреляет снарядом: снаряд, скорость (не меньше 10) и данные предмета.</summary>
+        /// <summary>The first prefab with "flare" in its name that shoots a projectile: the projectile, its speed (at least 10) and the item data.</summary>
         public static (GameObject? projectile, float speed, Item? source) FindFlareGun()
         {
             foreach (var g in ItemPrefabs().Where(g => g.name.ToLowerInvariant().Contains("flare")))

@@ -17,7 +17,7 @@ namespace WKMapLoader
             (string Name, List<int[]> Faces, List<string> Mats) cur = default;
             string mat = "";
 
-            // X зеркалится при чтении вершин
+            // X is mirrored as vertices are read
             foreach (var line in File.ReadLines(path))
             {
                 var t = line.Trim();
@@ -41,7 +41,7 @@ namespace WKMapLoader
                     case "v": verts.Add(new Vector3(-F(p[1]), F(p[2]), F(p[3]))); break;
                     case "o": case "g":
                         var name = p.Length > 1 ? t.Substring(p[0].Length).Trim() : "unnamed";
-                        // объект без полигонов не плодится: новое имя переходит к нему
+                        // a group with no faces yet makes no new part: it takes the new name
                         if (cur.Faces != null && cur.Faces.Count == 0) cur.Name = name;
                         else parts.Add(cur = (name, new List<int[]>(), new List<string>()));
                         // The tuple is a value type, so a rename on cur must be written back into
@@ -61,7 +61,7 @@ namespace WKMapLoader
                             // one is 1-based. With 10 vertices, -1 gives 9 and 3 gives 2.
                             idx[i - 1] = vi < 0 ? verts.Count + vi : vi - 1;
                         }
-                        // полигоны меньше чем из трёх вершин пропускаются
+                        // faces of fewer than three vertices are skipped
                         if (idx.Length >= 3) { cur.Faces.Add(idx); cur.Mats.Add(mat); }
                         break;
                 }
@@ -109,7 +109,7 @@ namespace WKMapLoader
             }
         }
 
-        /// <summary>Unity-меш части: треугольники сгруппированы по материалу в сабмеши, UV — проекция.</summary>
+        /// <summary>The part's Unity mesh: triangles grouped into submeshes by material, UVs projected.</summary>
         public static Mesh BuildMesh(MapPart part, Vector3 offset, float uvScale, out List<string> matNames)
         {
             var verts = new List<Vector3>();
@@ -138,7 +138,7 @@ namespace WKMapLoader
                     {
                         // UVs use world position, so textures line up across parts whatever the
                         // offset. For example, a normal of (0,1,0) projects onto (x,z).
-                        var v = v0 + offset; // проекция по осям мира, масштаб текстуры — по-метрово
+                        var v = v0 + offset; // projected along the world axes, texture scale per metre
                         Vector2 uv = ax >= ay && ax >= az ? new Vector2(v.z, v.y) :
                                      ay >= az ? new Vector2(v.x, v.z) : new Vector2(v.x, v.y);
                         // Vertices are not shared, so each triangle keeps its own UVs, and
@@ -157,8 +157,8 @@ namespace WKMapLoader
         }
 
         /// <summary>
-        /// Меш стенок по краю: вершины полигонов «склеиваются» по координатам, рёбра, встречающиеся
-        /// по одному разу, — периметр; каждое такое ребро даёт вертикальную стенку высотой height.
+        /// A mesh of walls along the rim: face vertices are welded by position, edges met only once
+        /// are the perimeter, and each such edge gives an upright wall `height` tall.
         /// </summary>
         public static Mesh? BuildLedgeMesh(MapPart part, Vector3 offset,
             Vector3 worldUp, float maxUpAngle, float height)
@@ -175,7 +175,7 @@ namespace WKMapLoader
                 return i;
             }
 
-            // периметр ставится только по полигонам, отклонённым от worldUp не больше чем на maxUpAngle
+            // the perimeter is taken only from faces tilted from worldUp by no more than maxUpAngle
             var edgeCount = new Dictionary<long, int>();
             void AddEdge(int a, int b)
             {
