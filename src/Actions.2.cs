@@ -115,10 +115,10 @@ namespace WKMapLoader
     {
       ENT_Player pl = ENT_Player.playerObject;
       if (pl == null || metres <= 0) return;
-      System.Reflection.FieldInfo drop = typeof(ENT_Player).GetField("gravityMult", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+      System.Reflection.FieldInfo gravityMultField = typeof(ENT_Player).GetField("gravityMult", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
       // Gravity is read with its multiplier if the player has one; it is taken as negative, as
       // Apex adds it to an upward speed.
-      float g = pl.gravity * (drop?.GetValue(pl) is float mult ? mult : 1f);
+      float g = pl.gravity * (gravityMultField?.GetValue(pl) is float mult ? mult : 1f);
       float drag = pl.dragCoefficient, dt = Time.fixedDeltaTime;
       float lo = 0f, hi = 1f;
       while (Apex(hi, g, drag, dt) < metres && hi < 1000f) hi *= 2f; // an apex rises monotonically with the speed

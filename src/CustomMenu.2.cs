@@ -148,22 +148,22 @@ namespace WKMapLoader
 
             // the tab button, appended at the end of the tab row (a laid-out row re-flows around the new button on its own; free-placed ones are slotted in by position)
             Button anchor = group.tabs.Select(t => t.button).Where(b => b != null && b.transform.parent == template.button.transform.parent).OrderBy(b => b.transform.GetSiblingIndex()).Last();
-            GameObject tabObject = UnityEngine.Object.Instantiate(template.button.gameObject, template.button.transform.parent);
-            tabObject.name = "CUSTOM Tab";
-            tabObject.transform.SetSiblingIndex(anchor.transform.GetSiblingIndex() + 1);
-            if (tabObject.transform.parent.GetComponent<LayoutGroup>() == null)
+            GameObject newBtn = UnityEngine.Object.Instantiate(template.button.gameObject, template.button.transform.parent);
+            newBtn.name = "CUSTOM Tab";
+            newBtn.transform.SetSiblingIndex(anchor.transform.GetSiblingIndex() + 1);
+            if (newBtn.transform.parent.GetComponent<LayoutGroup>() == null)
             {
                 // All tab buttons are ordered by x here, not just those sharing a parent. The new
                 // button goes one step past the rightmost: the gap between the last two buttons,
                 // or the last button's width plus 16 when there is only one.
-                var siblings = group.tabs.Select(t => t.button).Where(b => b != null).Select(b => b.GetComponent<RectTransform>()).OrderBy(rt => rt.anchoredPosition.x).ToList();
-                RectTransform last = siblings.Last();
-                float step = siblings.Count > 1 ? last.anchoredPosition.x - siblings[siblings.Count - 2].anchoredPosition.x : last.rect.width + 16f;
-                tabObject.GetComponent<RectTransform>().anchoredPosition = last.anchoredPosition + new Vector2(step, 0f);
+                var cells = group.tabs.Select(t => t.button).Where(b => b != null).Select(b => b.GetComponent<RectTransform>()).OrderBy(rt => rt.anchoredPosition.x).ToList();
+                RectTransform last = cells.Last();
+                float step = cells.Count > 1 ? last.anchoredPosition.x - cells[cells.Count - 2].anchoredPosition.x : last.rect.width + 16f;
+                newBtn.GetComponent<RectTransform>().anchoredPosition = last.anchoredPosition + new Vector2(step, 0f);
             }
-            TMP_Text label = tabObject.GetComponentInChildren<TMP_Text>(true);
+            TMP_Text label = newBtn.GetComponentInChildren<TMP_Text>(true);
             if (label != null) label.text = TabName;
-            Button button = tabObject.GetComponent<Button>();
+            Button button = newBtn.GetComponent<Button>();
 
             // The new tab is registered before the click handler is wired, so SelectTab can find
             // it by name.

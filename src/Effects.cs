@@ -12,7 +12,7 @@ namespace WKMapLoader
         /// Each applied perk paired with the Time.time at which Tick removes it; float.MaxValue
         /// means until Reset.
         /// </summary>
-        static readonly List<(Perk, float)> perks = new();
+        static readonly List<(Perk entry, float until)> perks = new();
         /// <summary>
         /// Buff container ids this class added, so Reset removes only its own containers.
         /// </summary>
@@ -92,9 +92,9 @@ namespace WKMapLoader
             if (p != null && Time.time < staminaUntil) Refill(p);
             // Walks backwards so RemoveAt does not skip the next entry.
             for (int i = perks.Count - 1; i >= 0; i--)
-                if (Time.time >= perks[i].Item2)
+                if (Time.time >= perks[i].until)
                 {
-                    if (p != null && perks[i].Item1 != null) p.RemovePerk(perks[i].Item1);
+                    if (p != null && perks[i].entry != null) p.RemovePerk(perks[i].entry);
                     perks.RemoveAt(i);
                 }
         }

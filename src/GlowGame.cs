@@ -136,9 +136,9 @@ namespace WKMapLoader
         internal static void PlaceLane(MapLane l)
         {
             // With two walls, lane 1 goes to the left (negative offset) and lane 2 to the right.
-            float half = TwoWalls ? (l.lane == 1 ? -LaneOffset : LaneOffset) : 0f;
+            float dx = TwoWalls ? (l.lane == 1 ? -LaneOffset : LaneOffset) : 0f;
             // The second argument is false only for lane 2 when there is a single wall.
-            l.Place(half, l.lane == 1 || TwoWalls);
+            l.Place(dx, l.lane == 1 || TwoWalls);
         }
 
         private static void ApplyLayout()
@@ -227,7 +227,7 @@ namespace WKMapLoader
             // Pressing during a countdown or a game does nothing; a press after a result starts a
             // new round.
             if (l.state == State.Countdown || l.state == State.Running) return;
-            BeginCountdown(lane, 0f);
+            BeginCountdown(lane);
         }
 
         public static void BeginCountdown(int lane, float seconds = 0f)
@@ -297,7 +297,7 @@ namespace WKMapLoader
         private static void EndRound(Lane l)
         {
             l.state = State.Idle;
-            foreach (var h in MapGlowHold.All.ToList()) if (h.lane == l.id) h.SetLit(false, default(Color));
+            foreach (var h in MapGlowHold.All.ToList()) if (h.lane == l.id) h.SetLit(false);
             foreach (var b in MapBarrier.All) if (b.lane == l.id) b.Set(true);
             PowerUps.ClearLane(l.id);
             MoveOutOfLane(l.id);
@@ -384,7 +384,7 @@ namespace WKMapLoader
             int owner = h.owner;
             // The hold goes dark even when no game is running, so a stray grab never leaves it
             // lit.
-            h.SetLit(false, default(Color));
+            h.SetLit(false);
             if (l.state != State.Running) return;
 
             // Co-op and solo put every point on score 1. In competitive play the point goes to the
@@ -438,7 +438,7 @@ namespace WKMapLoader
                     // check, so holds that expire on the final frame still count.
                     if (h.lane != l.id || !h.lit || now < h.litUntil) continue;
                     int p = (Coop || !Multiplayer) ? 1 : Mathf.Clamp(h.owner, 1, 4);
-                    h.SetLit(false, default(Color));
+                    h.SetLit(false);
                     scores[p].missed++;
                 }
 
@@ -660,8 +660,8 @@ namespace WKMapLoader
         // -- art ------------------------------------------------------------
 
         // One material per (gray, colour, dull), made the first time it is asked for.
-        private static readonly Dictionary<ValueTuple<Material, Color, bool>, Material> litCache =
-            new Dictionary<ValueTuple<Material, Color, bool>, Material>();
+        private static readonly Dictionary<(Material, Color, bool), Material> litCache =
+            new Dictionary<(Material, Color, bool), Material>();
         private static readonly Dictionary<Color, Texture2D> colorTex = new Dictionary<Color, Texture2D>();
 
         /// <summary>
@@ -697,7 +697,7 @@ namespace WKMapLoader
 
                 // In a dull copy the emission texture becomes black, and every other colour
                 // texture takes the flat colour.
-                m.SetTexture(p, dull && lp.Contains("emis") ? (Texture)Texture2D.blackTexture : tex);
+                m.SetTexture(p, dull && lp.Contains("emis") ? Texture2D.blackTexture : tex);
             }
             if (dull)
             {

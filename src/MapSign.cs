@@ -25,12 +25,12 @@ public class MapSign : MonoBehaviour
         if (font == null) yield break;
 
         // Faces go across the thinner horizontal axis; when x and z are equal the z axis is used.
-        var horizontal = size.x < size.z;
-        var along = horizontal ? Vector3.right : Vector3.forward;
+        var alongZ = size.x < size.z;
+        var along = alongZ ? Vector3.right : Vector3.forward;
         // Half the thickness plus 0.02 keeps the text just off the face so it doesn't flicker
         // against it.
-        var offset = (horizontal ? size.x : size.z) / 2f + 0.02f;
-        var width = horizontal ? size.z : size.x;
+        var offset = (alongZ ? size.x : size.z) / 2f + 0.02f;
+        var width = alongZ ? size.z : size.x;
 
         foreach (var side in new[] { 1f, -1f })
         {

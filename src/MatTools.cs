@@ -34,17 +34,17 @@ public static class MatTools
         m = new(src) { name = (glow ? "WKMap_GlowLit_" : "WKMap_GlowDull_") + ColorUtility.ToHtmlStringRGB(color) };
         foreach (var prop in m.GetTexturePropertyNames())
         {
-            var p = prop.ToLowerInvariant();
+            var lower = prop.ToLowerInvariant();
             if (m.GetTexture(prop) == null)
                 continue;
             // Noise, normal and bump maps are kept, so surface shape survives while colour goes
             // flat.
-            if (p.Contains("noise") || p.Contains("normal") || p.Contains("bump"))
+            if (lower.Contains("noise") || lower.Contains("normal") || lower.Contains("bump"))
                 continue;
             // A dull material gets black in its emission slots and the flat colour everywhere
             // else; a glowing one gets the colour everywhere.
             m.SetTexture(prop,
-                glow || !p.Contains("emis") ? tex : Texture2D.blackTexture);
+                glow || !lower.Contains("emis") ? tex : Texture2D.blackTexture);
         }
 
         if (!glow)
@@ -53,9 +53,9 @@ public static class MatTools
                 if (prop.ToLowerInvariant().Contains("emis")) m.SetColor(prop, Color.black);
             foreach (var prop in m.GetPropertyNames(MaterialPropertyType.Float))
             {
-                var p = prop.ToLowerInvariant();
-                if (p.Contains("emis") || p.Contains("gloss") || p.Contains("smooth")
-                                      || p.Contains("metal") || p.Contains("spec"))
+                var lower = prop.ToLowerInvariant();
+                if (lower.Contains("emis") || lower.Contains("gloss") || lower.Contains("smooth")
+                                      || lower.Contains("metal") || lower.Contains("spec"))
                     m.SetFloat(prop, 0f);
             }
             m.DisableKeyword("_EMISSION");

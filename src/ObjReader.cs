@@ -120,27 +120,27 @@ internal static class ObjReader
     /// With `fit`, coordinates are normalized per axis to the part's bounds.
     /// Returns a mesh with one submesh per distinct material, in first-seen order
     /// (returned via `matNames`).
-    public static Mesh BuildMesh(MapPart obj, Vector3 offset, System.Func<string?, Vector2> uvScale,
+    public static Mesh BuildMesh(MapPart part, Vector3 offset, System.Func<string?, Vector2> uvScale,
         bool fit, out List<string> matNames)
     {
         var scaleOf = new Dictionary<string, Vector2>();
-        var bounds = obj.LocalBounds();
+        var bounds = part.LocalBounds();
         var verts = new List<Vector3>();
         var uvs = new List<Vector2>();
         matNames = new List<string>();
         var tris = new List<List<int>>();
-        foreach (var (face, mi) in obj.Faces.Select((f, i) => (f, i)))
+        foreach (var (face, fi) in part.Faces.Select((f, i) => (f, i)))
         {
-            int mat = matNames.IndexOf(obj.FaceMats[mi]);
-            if (mat < 0) { matNames.Add(obj.FaceMats[mi]); tris.Add(new List<int>()); mat = matNames.Count - 1; }
+            int mat = matNames.IndexOf(part.FaceMats[fi]);
+            if (mat < 0) { matNames.Add(part.FaceMats[fi]); tris.Add(new List<int>()); mat = matNames.Count - 1; }
             var pool = tris[mat];
             // uvScale runs once per distinct material. A null material is cached under "".
-            if (!scaleOf.TryGetValue(obj.FaceMats[mi] ?? "", out Vector2 uvs2)) scaleOf[obj.FaceMats[mi] ?? ""] = uvs2 = uvScale(obj.FaceMats[mi]);
+            if (!scaleOf.TryGetValue(part.FaceMats[fi] ?? "", out Vector2 matScale)) scaleOf[part.FaceMats[fi] ?? ""] = matScale = uvScale(part.FaceMats[fi]);
             for (int i = 1; i < face.Length - 1; i++)
             {
                 // Fan triangulation in reversed order (0, i+1, i) undoes the winding flip from the
                 // X mirror at read time, so normals face the way the file intended.
-                Vector3 a = obj.Verts[face[0]] - offset, b = obj.Verts[face[i + 1]] - offset, c = obj.Verts[face[i]] - offset;
+                Vector3 a = part.Verts[face[0]] - offset, b = part.Verts[face[i + 1]] - offset, c = part.Verts[face[i]] - offset;
                 Vector3 nrm = Vector3.Cross(b - a, c - a);
                 float ax = Mathf.Abs(nrm.x), ay = Mathf.Abs(nrm.y), az = Mathf.Abs(nrm.z);
                 foreach (var w in new[] { a, b, c })
@@ -160,11 +160,11 @@ internal static class ObjReader
                     // flat shading and UVs never blend across projection planes. This is also why
                     // the index format is UInt32.
                     verts.Add(w); // vertices are relative to offset
-                    uvs.Add(Vector2.Scale(uv, uvs2));
+                    uvs.Add(Vector2.Scale(uv, matScale));
                 }
             }
         }
-        var mesh = new Mesh { name = obj.Name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
+        var mesh = new Mesh { name = part.Name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
         mesh.SetVertices(verts);
         mesh.SetUVs(0, uvs);
         mesh.subMeshCount = tris.Count;
@@ -177,7 +177,7 @@ internal static class ObjReader
     /// Builds upright ribbons of the given height along the open edges of the
     /// surfaces whose angle from worldUp is at most maxUpAngle. Returns null
     /// when there are no such edges.
-    public static Mesh? BuildLedgeMesh(MapPart obj, Vector3 offset, Vector3 worldUp,
+    public static Mesh? BuildLedgeMesh(MapPart part, Vector3 offset, Vector3 worldUp,
         float maxUpAngle, float height)
     {
         // weld coincident vertices to expose the mesh's boundary edges
@@ -185,7 +185,7 @@ internal static class ObjReader
         var welded = new List<Vector3>();
         int Weld(int i)
         {
-            var k = obj.Verts[i];
+            var k = part.Verts[i];
             // Positions are quantized to thousandths before welding. 1.0004 and 0.9996 both key to
             // 1000, but two values straddling a rounding boundary stay separate.
             var key = new Vector3Int(Mathf.RoundToInt(k.x * 1000f), Mathf.RoundToInt(k.y * 1000f), Mathf.RoundToInt(k.z * 1000f));
@@ -200,7 +200,7 @@ internal static class ObjReader
             edgeCount.TryGetValue(key, out int n);
             edgeCount[key] = n + 1;
         }
-        foreach (var face in obj.Faces)
+        foreach (var face in part.Faces)
         {
             for (int i = 1; i < face.Length - 1; i++)
             {
@@ -229,7 +229,7 @@ internal static class ObjReader
             tris.AddRange(new[] { v, v + 2, v + 1, v, v + 3, v + 2 });
         }
         if (verts.Count == 0) return null;
-        var ledge = new Mesh { name = obj.Name + "_ledge", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
+        var ledge = new Mesh { name = part.Name + "_ledge", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
         ledge.SetVertices(verts);
         ledge.SetTriangles(tris, 0);
         ledge.RecalculateBounds();

@@ -200,8 +200,8 @@ internal static class PowerUps
         // so it gets rebuilt.
         if (meshes.TryGetValue(k, out var m) && m != null) return m;
         var tris = new List<Vector3>();                 // a flat triangle list, three corners per triangle
-        void T(Vector3 a, Vector3 at, Vector3 by) { tris.Add(a); tris.Add(at); tris.Add(by); }
-        void Q(Vector3 a, Vector3 cx, Vector3 cz, Vector3 @do) { T(a, cx, cz); T(a, cz, @do); }
+        void T(Vector3 a, Vector3 b, Vector3 c) { tris.Add(a); tris.Add(b); tris.Add(c); }
+        void Q(Vector3 a, Vector3 b, Vector3 c, Vector3 d) { T(a, b, c); T(a, c, d); }
         // A flat prism from a ring of points (xy plane), thick either side of z.
         void Prism(Vector3[] ring, float hz)
         {

@@ -21,8 +21,7 @@ namespace WKMapLoader
         {
             // Only builtins in the Action group count; a registered MapApi action counts whatever
             // it is, and the word is lowercased before either lookup.
-            Spec s;
-            return (specs.TryGetValue(Word(tag), out s) && s.group == Group.Action)
+            return (specs.TryGetValue(Word(tag), out Spec s) && s.group == Group.Action)
                    || MapApi.actions.ContainsKey(Word(tag));
         }
 
@@ -106,7 +105,7 @@ namespace WKMapLoader
         // Whitespace-separated. Any run of separators is one; leading and
         // trailing separators add nothing.
         public static string[] Args(string tag) =>
-            Rest(tag).Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+            Rest(tag).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
         // A blank name is a marker with nothing to say, not an error.
         public static IEnumerable<string> Split(string name) => Split(name, 0);
@@ -132,14 +131,13 @@ namespace WKMapLoader
                 if (t.Length == 0) continue;
 
                 string expanded = null;
-                Func<string[], string> native;
                 // A registered preset wins over one from Presets with the same word; at depth 5
                 // neither is tried and the word is kept as written.
-                if (depth < 5 && MapApi.presets.TryGetValue(Word(t), out native))
+                if (depth < 5 && MapApi.presets.TryGetValue(Word(t), out Func<string[], string> macro))
                 {
                     // If the preset throws or returns null, expanded stays null and Presets is
                     // tried next.
-                    try { expanded = native(Args(t)); }
+                    try { expanded = macro(Args(t)); }
                     catch (Exception e) { Plugin.Log.LogError($"Preset '{t}': {e}"); }
                 }
                 // Presets.TryGet gets the whole piece, not just its word.
@@ -172,8 +170,7 @@ namespace WKMapLoader
             // Registered tags and actions pass with any number of arguments.
             if (MapApi.tags.ContainsKey(w) || MapApi.actions.ContainsKey(w)) return true;
 
-            Spec s;
-            if (!specs.TryGetValue(w, out s)) return false;
+            if (!specs.TryGetValue(w, out Spec s)) return false;
             int n = Args(tag).Length;
             // Many is 99, so "msg" takes one word or up to 99; "msg" alone fails.
             return n >= s.min && n <= s.max;
@@ -181,7 +178,7 @@ namespace WKMapLoader
 
         public enum Group { Surface, Marker, Setting, Trigger, Action, Label }
 
-        class Spec { public Group group; public int min, max; public Spec(Group g, int a, int b) { group = g; min = a; max = b; } }
+        class Spec { public Group group; public int min, max; public Spec(Group group, int min, int max) { this.group = group; this.min = min; this.max = max; } }
         private const int Many = 99;
 
         // Every builtin's group and number of arguments.
@@ -221,66 +218,66 @@ namespace WKMapLoader
         public static List<string> Legacy(string name)
         {
             // Matching is done on the lowercased name, so "WIN" and "win" read alike.
-            string n = Regex.Replace(name, @"\.\d{3}$", "").ToLowerInvariant();
+            string lower = Regex.Replace(name, @"\.\d{3}$", "").ToLowerInvariant();
             var tags = new List<string>();
 
             // Order matters: a name holding "win_seq" anywhere is a win button before any other
             // rule is tried.
-            if (n.Contains("win_seq") || n.StartsWith("win"))
+            if (lower.Contains("win_seq") || lower.StartsWith("win"))
             { tags.Add("button"); tags.Add("win"); }
-            else if (n.StartsWith("godmode")) tags.Add("godmode");
-            else if (n.StartsWith("spawn")) tags.Add("spawn");
-            else if (n.StartsWith("exit")) tags.Add("exit");
+            else if (lower.StartsWith("godmode")) tags.Add("godmode");
+            else if (lower.StartsWith("spawn")) tags.Add("spawn");
+            else if (lower.StartsWith("exit")) tags.Add("exit");
             else
             {
                 // "light 0.6" keeps the level's own intensity.
                 Match m;
                 // "light_0.6" gives "light 0.6"; "light" alone gives "light" with no argument.
-                if ((m = Regex.Match(n, @"^(light|lamp)[ _-]?(\d+(?:\.\d+)?)?")).Success)
+                if ((m = Regex.Match(lower, @"^(light|lamp)[ _-]?(\d+(?:\.\d+)?)?")).Success)
                     tags.Add(m.Groups[1].Value
                         + (m.Groups[2].Success ? " " + m.Groups[2].Value : ""));
 
-                else if (n.StartsWith("checkpoint"))
+                else if (lower.StartsWith("checkpoint"))
                 {
                     // CHECKPOINT_3 clears and gives three rebar. No number
                     // means one.
-                    Match m2 = Regex.Match(n, @"^checkpoint[ _-]?(\d+)(?:[ _-]([a-z][\w-]*?))?$");
+                    Match ck = Regex.Match(lower, @"^checkpoint[ _-]?(\d+)(?:[ _-]([a-z][\w-]*?))?$");
                     // Without a trailing number the whole pattern fails, so "checkpoint_stone"
                     // gives rebar 1, not stone.
-                    int rebar = m2.Success
-                        ? int.Parse(m2.Groups[1].Value, CultureInfo.InvariantCulture) : 1;
+                    int count = ck.Success
+                        ? int.Parse(ck.Groups[1].Value, CultureInfo.InvariantCulture) : 1;
                     // A material after the number is given instead of rebar.
-                    string material = m2.Success && m2.Groups[2].Success
-                                      ? m2.Groups[2].Value : "rebar";
+                    string material = ck.Success && ck.Groups[2].Success
+                                      ? ck.Groups[2].Value : "rebar";
                     // "legacystart" is not in specs; BuiltIn accepts it, but Valid does not.
                     tags.AddRange(new[]
                     {
                         "button", "clear",
-                        $"give {material} {rebar}",
+                        $"give {material} {count}",
                         "legacystart"
                     });
                 }
-                else if (n.StartsWith("tp_spawn") || n.StartsWith("tpspawn"))
+                else if (lower.StartsWith("tp_spawn") || lower.StartsWith("tpspawn"))
                 { tags.Add("button"); tags.Add("teleport"); }
 
-                else if (n.StartsWith("buddy"))
+                else if (lower.StartsWith("buddy"))
                 { tags.Add("button"); tags.Add("bind buddy"); }
 
-                else if (n.StartsWith("save")) { tags.Add("pad"); tags.Add("checkpoint"); }
+                else if (lower.StartsWith("save")) { tags.Add("pad"); tags.Add("checkpoint"); }
 
-                else if (n.StartsWith("note"))
+                else if (lower.StartsWith("note"))
                     // The note's text is the name before its first ".".
                     tags.Add("note " + name.Split('.')[0].ToLowerInvariant());
 
-                else if (n.Contains("handhold"))
+                else if (lower.Contains("handhold"))
                 {
                     // Checked by Contains, so "wall_handhold" matches; "pass" adds only when
                     // "handhold" is there too.
                     tags.Add("handhold");
-                    if (n.Contains("pass")) tags.Add("pass");
+                    if (lower.Contains("pass")) tags.Add("pass");
                 }
-                else if (n.StartsWith("deco")) tags.Add("deco");
-                else if (n.StartsWith("smooth") || n.Contains("noledge")) tags.Add("smooth");
+                else if (lower.StartsWith("deco")) tags.Add("deco");
+                else if (lower.StartsWith("smooth") || lower.Contains("noledge")) tags.Add("smooth");
             }
 
             // A name no rule matches gives an empty list.
