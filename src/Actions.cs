@@ -73,7 +73,7 @@ namespace WKMapLoader
                     case "giveitem":
                         // The count defaults to 1. A fraction is cut down, so "2.7" gives 2, and
                         // zero or less becomes 1.
-                        int count = Mathf.Max(1, (int)Df(1, 1f));
+                        int count = Mathf.Max(1, (int)Num(1, 1f));
                         int got = ItemTools.Give(a[0], count);
                         // The title only shows when at least one item was actually given.
                         if (got > 0)
@@ -82,7 +82,7 @@ namespace WKMapLoader
 
                     case "placeentity":
                         if (src != null)
-                            Entities.Place(a[0], Mathf.Max(1, (int)Df(1, 1f)), Entities.SpotOn(src.gameObject), src.transform);
+                            Entities.Place(a[0], Mathf.Max(1, (int)Num(1, 1f)), Entities.SpotOn(src.gameObject), src.transform);
                         break;
 
                     case "placeprefab":
@@ -92,7 +92,7 @@ namespace WKMapLoader
                         break;
 
                     case "keepitem":
-                        MapSession.Bind(a[0], Mathf.Max(1, (int)Df(1, 1f)));
+                        MapSession.Bind(a[0], Mathf.Max(1, (int)Num(1, 1f)));
                         break;
 
                     case "takeitem":
@@ -149,7 +149,7 @@ namespace WKMapLoader
                         // A variable that is missing or not a number counts as 0, and the amount
                         // defaults to 1. For example, "add coins" on "2" stores "3". It is written
                         // in the invariant culture so that Num reads it back.
-                        Vars.Set(a[0], (Vars.Num(a[0]) + Df(1, 1f)).ToString(ic));
+                        Vars.Set(a[0], (Vars.Num(a[0]) + Num(1, 1f)).ToString(ic));
                         break;
 
                     case "timer":
@@ -159,11 +159,11 @@ namespace WKMapLoader
                     // ---- buffs the player keeps for a while -------------
 
                     case "giveperk":
-                        Effects.Perk(a[0], Df(1, 0));
+                        Effects.Perk(a[0], Num(1, 0));
                         break;
 
                     case "applybinding":
-                        Effects.Binding(a[0], Df(1, 0));
+                        Effects.Binding(a[0], Num(1, 0));
                         break;
 
                     case "givetrinket":
@@ -175,7 +175,7 @@ namespace WKMapLoader
                     case "giveeffect":
                         // A value is passed only when one is given. Null lets Effect pick its own
                         // default, so infi_stamina with no value lasts until Reset.
-                        Effects.Effect(a[0], a.Length > 1 ? Df(1, 0f) : (float?)null);
+                        Effects.Effect(a[0], a.Length > 1 ? Num(1, 0f) : (float?)null);
                         break;
 
                     // ---- map control ------------------------------------
@@ -190,7 +190,7 @@ namespace WKMapLoader
 
                     case "launch":
                         // With no height given, the launch is 10.
-                        Launch.Up(Df(0, 10f));
+                        Launch.Up(Num(0, 10f));
                         break;
 
                     default:
@@ -212,7 +212,7 @@ namespace WKMapLoader
 
             // Argument i as a float in the invariant culture ("1.5", not "1,5"). If it is missing
             // or unreadable, def is used.
-            float Df(int i, float def)
+            float Num(int i, float def)
                 => a.Length > i && float.TryParse(a[i], NumberStyles.Float, ic, out var v) ? v : def;
         }
     }

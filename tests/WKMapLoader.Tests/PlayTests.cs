@@ -8,7 +8,7 @@ using Xunit;
 
 namespace WKMapLoader.Tests;
 
-/// <summary>Playing a map: its parts, triggers, actions, the session and presets (jobs 7 to 11).</summary>
+/// <summary>Playing a map: its parts, triggers, actions, the session and presets.</summary>
 public class PlayTests
 {
     // Every map stands on a 20 x 20 floor with its top at y = 0; the spawn is at z = -6.

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace WKMapLoader.Tests;
 
-/// <summary>The plug-in started by the loader, and maps loaded from the console (jobs 1 to 6).</summary>
+/// <summary>The plug-in started by the loader, and maps loaded from the console.</summary>
 public class StartTests
 {
     static readonly Node Floor = new("solid", At: new[] { 0f, -0.5f, 0f }, Size: new[] { 20f, 1f, 20f });
